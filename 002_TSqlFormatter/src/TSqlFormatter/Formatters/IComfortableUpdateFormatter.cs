@@ -1,0 +1,8 @@
+using Microsoft.SqlServer.TransactSql.ScriptDom;
+
+namespace DaldaTia.Utilities.TSqlFormatter.Formatters;
+
+internal interface IComfortableUpdateFormatter
+{
+	string FormatUpdate( UpdateStatement stmt, FormatContext ctx );
+}
