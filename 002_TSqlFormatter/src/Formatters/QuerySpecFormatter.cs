@@ -604,7 +604,7 @@ internal class QuerySpecFormatter
         {
             if (i > 0)
             {
-                if (_style.CommaPlacement == CommaPlacement.After)
+                if (_style.CommaPlacement == CommaPlacement.Trailing)
                 {
                     result.Append(',');
                     result.AppendLine();
@@ -845,7 +845,7 @@ internal class QuerySpecFormatter
         OptimizerHintKind.MaxDop => _style.ApplyKeywordCase("MAXDOP"),
         OptimizerHintKind.MaxRecursion => _style.ApplyKeywordCase("MAXRECURSION"),
         OptimizerHintKind.Recompile => _style.ApplyKeywordCase("RECOMPILE"),
-        OptimizerHintKind.OptimizeForUnknown => _style.ApplyKeywordCase("OPTIMIZE FOR"),
+        OptimizerHintKind.OptimizeFor => _style.ApplyKeywordCase("OPTIMIZE FOR"),
         OptimizerHintKind.ParameterizationSimple => _style.ApplyKeywordCase("PARAMETERIZATION SIMPLE"),
         OptimizerHintKind.ParameterizationForced => _style.ApplyKeywordCase("PARAMETERIZATION FORCED"),
         OptimizerHintKind.Label => _style.ApplyKeywordCase("LABEL"),

@@ -55,8 +55,8 @@ internal sealed class SequenceFormatter
     {
         var kw = option.OptionKind switch
         {
-            SequenceOptionKind.StartWith => "START WITH",
-            SequenceOptionKind.IncrementBy => "INCREMENT BY",
+            SequenceOptionKind.Start => "START WITH",
+            SequenceOptionKind.Increment => "INCREMENT BY",
             SequenceOptionKind.MinValue => "MINVALUE",
             SequenceOptionKind.MaxValue => "MAXVALUE",
             SequenceOptionKind.Cache => "CACHE",

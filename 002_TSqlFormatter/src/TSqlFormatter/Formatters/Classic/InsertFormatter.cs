@@ -139,7 +139,7 @@ internal sealed class InsertFormatter : Formatters.InsertFormatter
                 bool hasMultiLineRow = valuesSrc.RowValues.Any(r => r.ColumnValues.Any(v => FormatterHelper.ContainsCaseExpression(v)));
                 if (!hasMultiLineRow && valuesSrc.RowValues.Count == 1)
                 {
-                    var vals = valuesSrc.RowValues[0].ColumnValues.Select(v => ExpressionFormatter.FormatExpression(v, ctx.WithInline(inline: true)));
+                    var vals = valuesSrc.RowValues[0].ColumnValues.Select(v => ExpressionFormatter.FormatExpression(v, ctx.WithInline(isInline: true)));
                     sb.Append(FormatterHelper.Indent(baseIndent) + Style.ApplyKeywordCase("VALUES") + " (" + string.Join(", ", vals) + ")");
                 }
                 else
@@ -192,7 +192,7 @@ internal sealed class InsertFormatter : Formatters.InsertFormatter
                     sb.Append(FormatterHelper.Indent(baseIndent + 7) + ",");
                 }
 
-                var cells = values.RowValues[i].ColumnValues.Select(v => ExpressionFormatter.FormatExpression(v, ctx.WithInline(inline: true)));
+                var cells = values.RowValues[i].ColumnValues.Select(v => ExpressionFormatter.FormatExpression(v, ctx.WithInline(isInline: true)));
                 sb.Append("(" + string.Join(", ", cells) + ")");
             }
 
@@ -222,7 +222,7 @@ internal sealed class InsertFormatter : Formatters.InsertFormatter
 
                 var expr = row.ColumnValues[i];
                 int itemIndent = cte + rowOffset;
-                string formatted = ExpressionFormatter.FormatExpression(expr, ctx.AtIndent(itemIndent).WithInline(inline: true));
+                string formatted = ExpressionFormatter.FormatExpression(expr, ctx.AtIndent(itemIndent).WithInline(isInline: true));
                 sb.Append(formatted);
                 string lastForFormatted = (formatted.SplitLines().LastOrDefault() ?? formatted);
                 rowOffset = (formatted.Contains('\n') || formatted.Contains('\r'))

@@ -1,8 +1,6 @@
 using System;
 using System.Linq;
 using Microsoft.SqlServer.TransactSql.ScriptDom;
-using DaldaTia.Utilities.TSqlFormatter.Infrastructure;
-using DaldaTia.Utilities.TSqlFormatter.Abstractions;
 using DaldaTia.Utilities.TSqlFormatter.Styles;
 
 namespace DaldaTia.Utilities.TSqlFormatter.Formatters.Comfortable;

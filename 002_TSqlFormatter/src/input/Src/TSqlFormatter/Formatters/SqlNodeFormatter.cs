@@ -38,7 +38,7 @@ public sealed class SqlNodeFormatter
 
             // Round-trip validation: reparse formatter output to catch any
             // parse errors the formatter may have introduced.
-            var rtParser = new TSql180Parser(initialQuotedIdentifiersOn: true);
+            var rtParser = new TSql180Parser(initialQuotedIdentifiers: true);
             rtParser.Parse(new StringReader(result), out var rtErrors);
 
             // Token-level integrity: detect non-trivia tokens dropped by formatting

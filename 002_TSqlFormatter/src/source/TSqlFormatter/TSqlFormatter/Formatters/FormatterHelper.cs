@@ -69,7 +69,7 @@ static class FormatterHelper
     /// </summary>
     internal static string CteKeyword(StyleBase style, FormatContext ctx) {
         return style.ApplyKeywordCase(
-            (style.CtePrefix == CtePrefix.Comma && ctx.InStatementList) ? ";WITH " : "WITH "
+            (style.CtePrefix == CtePrefix.SemicolonWith && ctx.InStatementList) ? ";WITH " : "WITH "
         );
     }
 
@@ -704,7 +704,7 @@ static class FormatterHelper
     /// <summary>
     /// Strips a leading keyword and its following space from <paramref name="text"/> if present.
     /// </summary>
-    public static string StripLeadingKeyword(string text, string[] keywords)
+    public static string StripLeadingKeyword(string text, params string[] keywords)
     {
         foreach (var kw in keywords)
         {
