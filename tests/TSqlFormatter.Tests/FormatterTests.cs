@@ -1,0 +1,141 @@
+using DaldaTia.Utilities.TSqlFormatter.Styles;
+
+namespace TSqlFormatter.Tests;
+
+public class FormatterTests
+{
+    internal static IDiscoverableStyle Style(string name) =>
+        StyleDiscovery.DiscoverStyles().Single(s => s.Name == name);
+
+    internal static void AssertFormats(string styleName, string sql, string expected) =>
+        Assert.Equal(expected, SqlFormatHelper.FormatOrError(Style(styleName), sql), ignoreLineEndingDifferences: true);
+
+    [Fact]
+    public void DiscoverStyles_ReturnsTheFiveStylesInTheirOrder()
+    {
+        Assert.Equal(
+            ["Classic", "Classic Minimalist", "Comfortable", "Comfortable Minimalist", "Microsoft SQL Server Parser"],
+            StyleDiscovery.DiscoverStyles().Select(s => s.Name));
+    }
+
+    [Fact]
+    public void Classic_AlignsSelectInsertUpdateAndDelete()
+    {
+        const string sql =
+            "select a.id, b.name as nm, count(*) from dbo.t1 a inner join dbo.t2 b on a.id = b.id where a.x = 1 and b.y like 'z%' group by a.id, b.name order by a.id desc;\n" +
+            "insert into dbo.t1 (a, b) values (1, 'x');\n" +
+            "update dbo.t1 set b = 'q', c = c + 1 where a = 1;\n" +
+            "delete from dbo.t1 where a = 2;";
+
+        AssertFormats("Classic", sql, """
+            SELECT a.id,
+                   b.name AS nm,
+                   COUNT(*)
+            FROM   dbo.t1 AS a
+                   INNER JOIN
+                   dbo.t2 AS b
+                   ON a.id = b.id
+            WHERE  a.x = 1
+                   AND b.y LIKE 'z%'
+            GROUP BY a.id, b.name
+            ORDER BY a.id DESC;
+
+            INSERT INTO dbo.t1
+                   (a, b)
+            VALUES (1, 'x');
+
+            UPDATE dbo.t1
+            SET    b = 'q',
+                   c = c + 1
+            WHERE  a = 1;
+
+            DELETE dbo.t1
+            WHERE  a = 2;
+            """);
+    }
+
+    [Fact]
+    public void ClassicMinimalist_KeepsTheClassicLayoutInLowercase()
+    {
+        AssertFormats("Classic Minimalist", "SELECT a, b FROM dbo.t1 WHERE a = 1 ORDER BY b", """
+            select a,
+                   b
+            from   dbo.t1
+            where  a = 1
+            order by b;
+            """);
+    }
+
+    [Fact]
+    public void Classic_IndentsAProcedureBodyWithIfWhileAndTryCatch()
+    {
+        const string sql =
+            "create procedure dbo.usp_demo @id int as begin " +
+            "if @id > 0 begin select name from dbo.t1 where id = @id; end else print 'none'; " +
+            "while @id < 10 set @id = @id + 1; " +
+            "begin try delete from dbo.t1 where id = @id; end try begin catch select error_message(); end catch end";
+
+        AssertFormats("Classic", sql, """
+            CREATE PROCEDURE dbo.usp_demo
+                @id INT
+            AS
+            BEGIN
+                IF @id > 0
+                BEGIN
+                    SELECT name
+                    FROM   dbo.t1
+                    WHERE  id = @id;
+                END
+                ELSE
+                    PRINT 'none';
+                WHILE @id < 10
+                    SET @id = @id + 1;
+                BEGIN TRY
+                    DELETE dbo.t1
+                    WHERE  id = @id;
+                END TRY
+                BEGIN CATCH
+                    SELECT ERROR_MESSAGE();
+                END CATCH;
+            END;
+            """);
+    }
+
+    [Fact]
+    public void Microsoft_KeepsACommentAndTheTrailingGo()
+    {
+        AssertFormats("Microsoft SQL Server Parser", "-- first\nselect 1 as x\nGO", """
+            -- first
+            SELECT 1 AS x;
+            GO
+            """);
+    }
+
+    [Fact]
+    public void ParseError_ComesBackAsACommentAboveTheOriginalSql()
+    {
+        AssertFormats("Classic", "select 1\nselect * form t", """
+            /*
+            	ERROR PARSING SQL
+
+            	Line: 2, Column: 10
+            	Expected WINDOW but encountered form instead.
+            */
+
+            select 1
+            select * form t
+            """);
+    }
+
+    [Fact]
+    public void BatchSeparatorMarker_SurvivesBetweenTwoBatches()
+    {
+        AssertFormats("Classic", "select 1 as a\n--#SQL_BATCH_SEPARATOR_DO_NOT_REMOVE#--\nselect 2 as b", """
+            SELECT 1 AS a;
+
+            --#SQL_BATCH_SEPARATOR_DO_NOT_REMOVE#--
+
+            SELECT 2 AS b;
+            """);
+    }
+}
