@@ -1,0 +1,6 @@
+namespace DaldaTia.Infrastructure.WPF.Services;
+
+public interface IDaldaTiaClipboardService
+{
+    void SetText(string text);
+}
