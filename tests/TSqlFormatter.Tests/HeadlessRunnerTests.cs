@@ -14,12 +14,14 @@ public sealed class HeadlessRunnerTests : IDisposable
     public void Dispose() => Directory.Delete(_folder, recursive: true);
 
     [Fact]
-    public void Run_FormatsTheInputIntoTheOutputKeepingItsLineEndings()
+    public void Run_FormatsTheInputOverTheOutputKeepingItsLineEndings()
     {
         File.WriteAllText(Input, "select a, b\nfrom dbo.t1\n");
+        File.WriteAllText(Output, "an earlier result");
 
         Assert.Equal(HeadlessRunner.ExitCode.Success, HeadlessRunner.Run("classic", Input, Output));
         Assert.Equal("SELECT a,\n       b\nFROM   dbo.t1;", File.ReadAllText(Output));
+        Assert.Equal([Input, Output], Directory.GetFiles(_folder).Order());
     }
 
     [Fact]

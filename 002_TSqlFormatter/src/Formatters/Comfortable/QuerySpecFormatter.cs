@@ -18,7 +18,7 @@ internal sealed class QuerySpecFormatter(SqlNodeFormatter dispatcher, StyleBase 
         var clause = base.EmitSelectClause(qs, ctx.AtIndent(body))[body..];
         if (qs.UniqueRowFilter == UniqueRowFilter.NotSpecified && qs.TopRowFilter == null)
         {
-            clause = OnOwnLine(Environment.NewLine + FormatterHelper.Indent(body) + clause, "SELECT", ctx).TrimStart();
+            clause = Style.ApplyKeywordCase("SELECT") + Environment.NewLine + FormatterHelper.Indent(body) + clause["SELECT ".Length..];
         }
 
         return FormatterHelper.Indent(ctx.Indent) + clause;
