@@ -112,17 +112,19 @@ public class FormatterTests
     }
 
     [Fact]
-    public void ParseError_ComesBackAsACommentAboveTheOriginalSql()
+    public void ParseError_ComesBackAsACommentAboveTheOriginalSql_WithTheLineTheUserWrote()
     {
-        AssertFormats("Classic", "select 1\nselect * form t", """
+        // The marker line gets a GO injected after it before parsing; the error still names line 3.
+        AssertFormats("Classic", "select 1\n--#SQL_BATCH_SEPARATOR_DO_NOT_REMOVE#--\nselect * form t", """
             /*
             	ERROR PARSING SQL
 
-            	Line: 2, Column: 10
+            	Line: 3, Column: 10
             	Expected WINDOW but encountered form instead.
             */
 
             select 1
+            --#SQL_BATCH_SEPARATOR_DO_NOT_REMOVE#--
             select * form t
             """);
     }
