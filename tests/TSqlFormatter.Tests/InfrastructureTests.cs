@@ -42,7 +42,7 @@ public class InfrastructureTests
         }
         finally
         {
-            Directory.Delete(preferences.MySettingsFolderPath, recursive: true);
+            Directory.Delete(Path.GetDirectoryName(preferences.MySettingsFolderPath)!, recursive: true);
         }
     }
 }
