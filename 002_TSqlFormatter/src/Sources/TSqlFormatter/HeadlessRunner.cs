@@ -33,8 +33,8 @@ public static class HeadlessRunner
 				return ExitCode.InputError;
 			}
 
-			var assemblyCompany                                     = Assembly.GetExecutingAssembly()?.GetCompany() ?? "DaldaTia";
-			var assemblyName                                        = Assembly.GetExecutingAssembly()?.GetName()?.Name ?? "TSqlFormatter";
+			var assemblyCompany                                     = Assembly.GetEntryAssembly()?.GetCompany() ?? "DaldaTia";
+			var assemblyName                                        = Assembly.GetEntryAssembly()?.GetName()?.Name ?? "TSqlFormatter";
 			DaldaTiaApplicationSettings<Settings>.Initialize(new Preferences(assemblyCompany, assemblyName, DaldaTiaSettingsLocationOptions.RoamingAppData));
 
 			var styles                                              = StyleDiscovery.DiscoverStyles();
