@@ -25,35 +25,36 @@ internal sealed class QuerySpecFormatter(SqlNodeFormatter dispatcher, StyleBase 
     }
 
     protected override string EmitIntoClause(SchemaObjectName intoTarget, FormatContext ctx) =>
-        OnOwnLine(base.EmitIntoClause(intoTarget, ctx.AtIndent(ctx.Indent + ctx.IndentSize)), "INTO", ctx);
+        OnOwnLine(c => base.EmitIntoClause(intoTarget, c), "INTO", ctx);
 
     protected override string EmitFromClause(FromClause from, FormatContext ctx) =>
-        OnOwnLine(base.EmitFromClause(from, ctx.AtIndent(ctx.Indent + ctx.IndentSize)), "FROM", ctx);
+        OnOwnLine(c => base.EmitFromClause(from, c), "FROM", ctx);
 
     protected override string EmitWhereClause(WhereClause where, FormatContext ctx) =>
-        OnOwnLine(base.EmitWhereClause(where, ctx.AtIndent(ctx.Indent + ctx.IndentSize)), "WHERE", ctx);
+        OnOwnLine(c => base.EmitWhereClause(where, c), "WHERE", ctx);
 
     protected override string EmitGroupByClause(GroupByClause groupBy, FormatContext ctx) =>
-        OnOwnLine(base.EmitGroupByClause(groupBy, ctx.AtIndent(ctx.Indent + ctx.IndentSize)), groupBy.All ? "GROUP BY ALL" : "GROUP BY", ctx);
+        OnOwnLine(c => base.EmitGroupByClause(groupBy, c), groupBy.All ? "GROUP BY ALL" : "GROUP BY", ctx);
 
     protected override string EmitHavingClause(HavingClause having, FormatContext ctx) =>
-        OnOwnLine(base.EmitHavingClause(having, ctx.AtIndent(ctx.Indent + ctx.IndentSize)), "HAVING", ctx);
+        OnOwnLine(c => base.EmitHavingClause(having, c), "HAVING", ctx);
 
     protected override string EmitOrderByClause(OrderByClause orderBy, FormatContext ctx) =>
-        OnOwnLine(base.EmitOrderByClause(orderBy, ctx.AtIndent(ctx.Indent + ctx.IndentSize)), "ORDER BY", ctx);
+        OnOwnLine(c => base.EmitOrderByClause(orderBy, c), "ORDER BY", ctx);
 
     protected override string EmitOffsetClause(OffsetClause offset, FormatContext ctx) =>
         offset.OffsetExpression == null
             ? base.EmitOffsetClause(offset, ctx)
-            : OnOwnLine(base.EmitOffsetClause(offset, ctx.AtIndent(ctx.Indent + ctx.IndentSize)), "OFFSET", ctx);
+            : OnOwnLine(c => base.EmitOffsetClause(offset, c), "OFFSET", ctx);
 
     /// <summary>
-    /// Takes a clause the base wrote at the body column (a new line, then <c>KEYWORD body</c>) and
+    /// Has the base write a clause at the body column (a new line, then <c>KEYWORD body</c>) and
     /// puts the keyword on its own line at the statement's indent, the body below it.
     /// </summary>
-    private string OnOwnLine(string clause, string keyword, FormatContext ctx)
+    private string OnOwnLine(Func<FormatContext, string> emitClause, string keyword, FormatContext ctx)
     {
         var body = ctx.Indent + ctx.IndentSize;
+        var clause = emitClause(ctx.AtIndent(body));
         var rest = clause[(Environment.NewLine.Length + body + keyword.Length + 1)..];
 
         return Environment.NewLine + FormatterHelper.Indent(ctx.Indent) + Style.ApplyKeywordCase(keyword)
