@@ -80,7 +80,7 @@ internal sealed class UpdateFormatter : IClassicUpdateFormatter
             sb.Append(_style.ApplyKeywordCase("TOP"));
             sb.Append(" (");
             sb.Append(FormatterHelper.NormalizeInlineWhitespace(
-                FormatterHelper.ExtractNodeText(specification.TopRowFilter.Expression)).Trim().Trim('(', ')'));
+                FormatterHelper.ExtractNodeText(specification.TopRowFilter.Expression)).Trim()[1..^1]);
             sb.Append(')');
             if (specification.TopRowFilter.Percent)
                 sb.Append(" " + _style.ApplyKeywordCase("PERCENT"));
@@ -188,7 +188,7 @@ internal sealed class UpdateFormatter : IClassicUpdateFormatter
             sb.Append(_style.ApplyKeywordCase("TOP"));
             sb.Append(" (");
             sb.Append(FormatterHelper.NormalizeInlineWhitespace(
-                FormatterHelper.ExtractNodeText(mergeSpec.TopRowFilter.Expression)).Trim().Trim('(', ')'));
+                FormatterHelper.ExtractNodeText(mergeSpec.TopRowFilter.Expression)).Trim()[1..^1]);
             sb.Append(')');
             if (mergeSpec.TopRowFilter.Percent)
                 sb.Append(" " + _style.ApplyKeywordCase("PERCENT"));
@@ -441,10 +441,11 @@ internal sealed class UpdateFormatter : IClassicUpdateFormatter
             {
                 var left = hasMultipleClauses ? parts[i].leftSide.PadRight(maxLeft) : parts[i].leftSide;
 
-                // Value position: bodyCol + left.Length + " = ".Length
-                var valueCol = bodyCol + left.Length + 3;
+                // Value position: bodyCol + left.Length + " op ".Length
+                var op = FormatAssignmentOp(parts[i].asc!);
+                var valueCol = bodyCol + left.Length + op.Length + 2;
                 var valueStr = FormatMergeSetValue(parts[i].asc!, valueCol, ctx);
-                sb.Append(left + " = " + valueStr);
+                sb.Append(left + " " + op + " " + valueStr);
             }
 
             // Add separator: comma + newline except after last clause

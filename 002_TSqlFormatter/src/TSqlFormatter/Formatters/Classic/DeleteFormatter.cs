@@ -50,7 +50,7 @@ namespace DaldaTia.Utilities.TSqlFormatter.Formatters.Classic
             {
                 sb.Append(_style.ApplyKeywordCase("TOP") + " (");
                 sb.Append(FormatterHelper.NormalizeInlineWhitespace(
-                    FormatterHelper.ExtractNodeText(spec.TopRowFilter.Expression)).Trim().Trim('(', ')'));
+                    FormatterHelper.ExtractNodeText(spec.TopRowFilter.Expression)).Trim()[1..^1]);
                 sb.Append(')');
                 if (spec.TopRowFilter.Percent)
                     sb.Append(" " + _style.ApplyKeywordCase("PERCENT"));

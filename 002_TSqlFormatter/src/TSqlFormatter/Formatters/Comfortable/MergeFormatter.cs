@@ -328,9 +328,10 @@ internal sealed class MergeFormatter : IComfortableMergeFormatter
             {
                 (string leftText, AssignmentSetClause setNode, string _) = list[i];
                 string text2 = (flag ? leftText.PadRight(num) : leftText);
-                int indent = bodyCol + text2.Length + 3;
+                string text4 = FormatterHelper.AssignmentOperatorText(setNode, setNode.AssignmentKind);
+                int indent = bodyCol + text2.Length + text4.Length + 2;
                 string text3 = ((setNode.NewValue is SearchedCaseExpression) ? _expressionFormatter.FormatExpression(setNode.NewValue, ctx.AtIndent(indent).WithInline(isInline: false)) : ((setNode.NewValue is SimpleCaseExpression) ? _expressionFormatter.FormatExpression(setNode.NewValue, ctx.AtIndent(indent).WithInline(isInline: false)) : ((!(setNode.NewValue is BinaryExpression expr) || !FormatterHelper.ContainsCaseExpression(expr)) ? _expressionFormatter.FormatExpression(setNode.NewValue, ctx.AtIndent(indent).WithInline(isInline: true)) : _expressionFormatter.FormatExpression(expr, ctx.AtIndent(indent).WithInline(isInline: false)))));
-                stringBuilder.Append(FormatterHelper.Indent(bodyCol) + text2 + " = " + text3);
+                stringBuilder.Append(FormatterHelper.Indent(bodyCol) + text2 + " " + text4 + " " + text3);
             }
 
             if (i < list.Count - 1)
