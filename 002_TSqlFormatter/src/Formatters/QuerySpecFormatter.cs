@@ -713,7 +713,7 @@ internal class QuerySpecFormatter
         // TABLE HINT(object name, hint list)
         if (hint is TableHintsOptimizerHint tableHint)
         {
-            var objName = tableHint.ObjectName?.BaseIdentifier?.Value ?? "";
+            var objName = tableHint.ObjectName is null ? "" : FormatterHelper.ExtractNodeText(tableHint.ObjectName);
             if (tableHint.TableHints == null || tableHint.TableHints.Count == 0)
                 return _style.ApplyKeywordCase("TABLE HINT") + "(" + objName + ")";
             var hints = tableHint.TableHints.Select(FormatTableHintInOption);
@@ -867,14 +867,14 @@ internal class QuerySpecFormatter
         // INDEX (n)
         if (th is IndexTableHint indexHint && indexHint.IndexValues?.Count > 0)
         {
-            var values = string.Join(", ", indexHint.IndexValues.Select(v => v.Value));
+            var values = string.Join(", ", indexHint.IndexValues.Select(FormatterHelper.ExtractNodeText));
             return _style.ApplyKeywordCase("INDEX") + " (" + values + ")";
         }
 
         // FORCESEEK (index_name [(col_name [, col_name ...])])
         if (th is ForceSeekTableHint forceSeek && forceSeek.IndexValue != null)
         {
-            var result = _style.ApplyKeywordCase("FORCESEEK") + " (" + forceSeek.IndexValue.Value;
+            var result = _style.ApplyKeywordCase("FORCESEEK") + " (" + FormatterHelper.ExtractNodeText(forceSeek.IndexValue);
             if (forceSeek.ColumnValues?.Count > 0)
             {
                 var cols = string.Join(", ", forceSeek.ColumnValues.Select(c => FormatterHelper.ExtractNodeText(c, _style)));

@@ -1063,7 +1063,7 @@ static class FormatterHelper
         {
             var idxVals = indexHint.IndexValues.Select(v =>
                 v.Identifier != null
-                    ? v.Identifier.Value
+                    ? ExtractNodeText(v.Identifier)
                     : v.ValueExpression is IntegerLiteral intLit
                         ? intLit.Value
                         : v.ValueExpression is StringLiteral strLit
