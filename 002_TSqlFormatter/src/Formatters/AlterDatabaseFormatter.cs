@@ -137,7 +137,9 @@ internal sealed class AlterDatabaseFormatter
 
             if (type == TSqlTokenType.WhiteSpace)
             {
-                if (!first && sb.Length > 0 &&
+                if (tokens[i - 1].TokenType == TSqlTokenType.SingleLineComment)
+                    sb.AppendLine();
+                else if (!first && sb.Length > 0 &&
                     sb[sb.Length - 1] != ' ' && sb[sb.Length - 1] != '(')
                 {
                     sb.Append(' ');
@@ -174,7 +176,9 @@ internal sealed class AlterDatabaseFormatter
 
             if (type == TSqlTokenType.WhiteSpace)
             {
-                if (!first && sb.Length > 0 && sb[sb.Length - 1] != ' ')
+                if (tokens[i - 1].TokenType == TSqlTokenType.SingleLineComment)
+                    sb.AppendLine();
+                else if (!first && sb.Length > 0 && sb[sb.Length - 1] != ' ')
                     sb.Append(' ');
 
                 continue;
@@ -191,9 +195,11 @@ internal sealed class AlterDatabaseFormatter
     {
         var type = token.TokenType;
 
-        // Leave string and numeric literals as-is.
+        // Leave string and numeric literals and comments as-is.
         if (type == TSqlTokenType.AsciiStringLiteral ||
-            type == TSqlTokenType.UnicodeStringLiteral)
+            type == TSqlTokenType.UnicodeStringLiteral ||
+            type == TSqlTokenType.SingleLineComment ||
+            type == TSqlTokenType.MultilineComment)
         {
             return token.Text;
         }

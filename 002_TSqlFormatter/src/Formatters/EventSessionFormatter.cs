@@ -956,7 +956,7 @@ internal sealed class EventSessionFormatter
         continue;
       }
 
-      if (tokens[i].TokenType == TSqlTokenType.WhiteSpace)
+      if (tokens[i].TokenType == TSqlTokenType.WhiteSpace || FormatterHelper.IsCommentToken(tokens[i].TokenType))
       {
         if (current.Length > 0) current.Append(' ');
         i++;
@@ -998,7 +998,7 @@ internal sealed class EventSessionFormatter
         continue;
       }
 
-      if (tokens[i].TokenType == TSqlTokenType.WhiteSpace)
+      if (tokens[i].TokenType == TSqlTokenType.WhiteSpace || FormatterHelper.IsCommentToken(tokens[i].TokenType))
       {
         i++;
         continue;
@@ -1150,7 +1150,7 @@ internal sealed class EventSessionFormatter
         continue;
       }
 
-      if (tokens[i].TokenType == TSqlTokenType.WhiteSpace)
+      if (tokens[i].TokenType == TSqlTokenType.WhiteSpace || FormatterHelper.IsCommentToken(tokens[i].TokenType))
       {
         if (current.Length > 0) current.Append(' ');
         i++;

@@ -696,7 +696,7 @@ namespace DaldaTia.Utilities.TSqlFormatter.Formatters
 
 		private static int SkipWhitespace(IList<TSqlParserToken> tokens, int i, int last)
 		{
-			while (i <= last && tokens[i].TokenType == TSqlTokenType.WhiteSpace)
+			while (i <= last && (tokens[i].TokenType == TSqlTokenType.WhiteSpace || FormatterHelper.IsCommentToken(tokens[i].TokenType)))
 				i++;
 			return i;
 		}
