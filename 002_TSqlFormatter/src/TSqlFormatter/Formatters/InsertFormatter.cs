@@ -80,7 +80,7 @@ internal class InsertFormatter
 		}
 		else
 		{
-			sbInsert.Append(_fallback.Format(spec.Target, ctx));
+			sbInsert.Append(_fallback.Format(spec.Target, ctx.NoSemicolon()));
 		}
 
 		sbInsert.AppendLine();
