@@ -146,6 +146,10 @@ internal sealed class ExpressionFormatter
             BooleanComparisonType.LessThanOrEqualTo => "<=",
             BooleanComparisonType.NotLessThan => "!<",
             BooleanComparisonType.NotGreaterThan => "!>",
+            BooleanComparisonType.LeftOuterJoin => "*=",
+            BooleanComparisonType.RightOuterJoin => "=*",
+            BooleanComparisonType.IsDistinctFrom => style.ApplyKeywordCase("IS DISTINCT FROM"),
+            BooleanComparisonType.IsNotDistinctFrom => style.ApplyKeywordCase("IS NOT DISTINCT FROM"),
             _ => "="
         };
 
