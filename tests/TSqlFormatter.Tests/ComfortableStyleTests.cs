@@ -105,6 +105,21 @@ public class ComfortableStyleTests
     }
 
     [Fact]
+    public void Comfortable_InsertsIntoATableVariableWithTheSemicolonAtTheEnd()
+    {
+        AssertFormats("Comfortable", "insert into @t (a) values (1);", """
+            INSERT INTO @t
+                (
+                    a
+                )
+            VALUES
+                (
+                    1
+                );
+            """);
+    }
+
+    [Fact]
     public void ComfortableMinimalist_KeepsTheComfortableLayoutInLowercase()
     {
         AssertFormats("Comfortable Minimalist", "SELECT a, b FROM dbo.t WHERE a = 1 ORDER BY b OFFSET 5 ROWS", """

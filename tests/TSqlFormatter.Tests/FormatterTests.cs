@@ -102,6 +102,100 @@ public class FormatterTests
     }
 
     [Fact]
+    public void Merge_KeepsACompoundAssignmentInItsSetClause()
+    {
+        const string sql = "merge dbo.t as t using dbo.s as s on t.id = s.id when matched then update set t.qty += s.qty, t.name = s.name;";
+
+        AssertFormats("Classic", sql, """
+            MERGE INTO dbo.t AS t
+            USING dbo.s AS s ON t.id = s.id
+            WHEN MATCHED THEN
+                UPDATE
+                SET t.qty  += s.qty,
+                    t.name = s.name;
+            """);
+        AssertFormats("Comfortable", sql, """
+            MERGE INTO
+                dbo.t AS t
+            USING
+                dbo.s AS s
+                ON t.id = s.id
+            WHEN MATCHED THEN
+                UPDATE
+                SET
+                    t.qty += s.qty,
+                    t.name = s.name;
+            """);
+    }
+
+    [Fact]
+    public void Classic_KeepsTheOuterParenthesesOfATopExpression()
+    {
+        AssertFormats("Classic", "delete top (abs(@n)) from dbo.t where a = 1;\nupdate top ((@a + 1) * (@b)) dbo.t set a = 1;", """
+            DELETE TOP (abs(@n))
+                   dbo.t
+            WHERE  a = 1;
+
+            UPDATE TOP ((@a + 1) * (@b))
+                   dbo.t
+            SET    a = 1;
+            """);
+    }
+
+    [Fact]
+    public void Classic_KeepsTheSchemaAndBracketsOfHintNames()
+    {
+        AssertFormats("Classic", "select a from dbo.t1 with (index([ix one])) option (table hint(dbo.t1, index([ix one])), table hint([t1], forceseek([ix two] (a))));", """
+            SELECT a
+            FROM   dbo.t1 WITH (INDEX ([ix one]))
+            OPTION (TABLE HINT(dbo.t1, INDEX ([ix one])), TABLE HINT([t1], FORCESEEK ([ix two] (a))));
+            """);
+    }
+
+    [Fact]
+    public void Classic_EndsALineCommentBetweenOptionsWithItsLine()
+    {
+        AssertFormats("Classic", "alter database db1 set recovery simple, -- fast\n    auto_close off;\nalter database scoped configuration -- all replicas\nset maxdop = 4;", """
+            ALTER DATABASE db1
+                SET RECOVERY SIMPLE, -- fast
+             AUTO_CLOSE OFF;
+
+            ALTER DATABASE SCOPED CONFIGURATION -- all replicas
+            SET MAXDOP = 4;
+            """);
+        AssertFormats("Classic",
+            "create event session s1 on server add event sqlserver.sql_statement_completed (action (sqlserver.sql_text, -- text\n sqlserver.username))\n" +
+            "add target package0.event_file (set filename = N'x.xel', -- file\n max_file_size = 5) with (max_memory = 4096 kb, -- memory\n startup_state = on);", """
+            CREATE EVENT SESSION s1 ON SERVER
+            ADD EVENT sqlserver.sql_statement_completed
+                (
+                    ACTION (sqlserver.sql_text, -- text
+                            sqlserver.username)
+                )
+            ADD TARGET package0.event_file
+                (
+                    SET filename = N'x.xel', -- file
+                        max_file_size = 5
+                )
+                WITH
+                (
+                    MAX_MEMORY = 4096 KB, -- memory
+                    STARTUP_STATE = ON
+                );
+            """);
+        AssertFormats("Classic", "create endpoint ep1 state = started -- running\nas tcp (listener_port = 5022) for database_mirroring (role = partner);", """
+            CREATE ENDPOINT ep1
+                STATE = STARTED -- running
+                AS TCP (
+                           LISTENER_PORT = 5022
+                       )
+                FOR DATABASE_MIRRORING (
+                                           ROLE = PARTNER
+                                       );
+            """);
+    }
+
+    [Fact]
     public void Microsoft_KeepsACommentAndTheTrailingGo()
     {
         AssertFormats("Microsoft SQL Server Parser", "-- first\nselect 1 as x\nGO", """
