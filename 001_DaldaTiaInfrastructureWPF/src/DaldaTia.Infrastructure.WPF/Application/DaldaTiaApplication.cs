@@ -145,17 +145,19 @@ public abstract class DaldaTiaApplication : Application
 
     private void OnAppDomainUnhandledException(object sender, UnhandledExceptionEventArgs e)
     {
+        // Raised on the failing thread: the report is shown on the UI thread, before the process ends.
         if (e.ExceptionObject is Exception exception)
         {
-            DaldaTiaMessageBoxWindow.ShowExceptionMessageBox(
-                GetOwnerWindow(), "Unhandled Non-UI exception!", exception.Message, exception.ToString());
+            Dispatcher.Invoke(() => DaldaTiaMessageBoxWindow.ShowExceptionMessageBox(
+                GetOwnerWindow(), "Unhandled Non-UI exception!", exception.Message, exception.ToString()));
         }
     }
 
     private void OnUnobservedTaskException(object sender, UnobservedTaskExceptionEventArgs e)
     {
-        DaldaTiaMessageBoxWindow.ShowExceptionMessageBox(
-            GetOwnerWindow(), "Unhandled Task Scheduler exception!", e.Exception.Message, e.Exception.ToString());
+        // Raised on the finalizer thread: the report is queued to the UI thread without holding it up.
+        Dispatcher.BeginInvoke(() => DaldaTiaMessageBoxWindow.ShowExceptionMessageBox(
+            GetOwnerWindow(), "Unhandled Task Scheduler exception!", e.Exception.Message, e.Exception.ToString()));
         e.SetObserved();
     }
 }
