@@ -25,7 +25,7 @@ internal sealed class MergeFormatter : IComfortableMergeFormatter
     {
         StringBuilder stringBuilder = new StringBuilder();
         int indent = ctx.Indent;
-        int indent2 = indent + ctx.IndentSize;
+        int bodyCol = indent + ctx.IndentSize;
         MergeSpecification mergeSpecification = stmt.MergeSpecification;
         if (stmt.WithCtesAndXmlNamespaces != null)
         {
@@ -33,7 +33,7 @@ internal sealed class MergeFormatter : IComfortableMergeFormatter
             stringBuilder.AppendLine();
         }
 
-        bool flag = stmt.WithCtesAndXmlNamespaces?.CommonTableExpressions is { Count: 1 } && stmt.WithCtesAndXmlNamespaces.CommonTableExpressions[0].ExpressionName.Value.Equals("Src", StringComparison.OrdinalIgnoreCase);
+        bool srcCteOnly = stmt.WithCtesAndXmlNamespaces?.CommonTableExpressions is { Count: 1 } && stmt.WithCtesAndXmlNamespaces.CommonTableExpressions[0].ExpressionName.Value.Equals("Src", StringComparison.OrdinalIgnoreCase);
         stringBuilder.Append(FormatterHelper.Indent(indent) + _style.ApplyKeywordCase("MERGE"));
         if (mergeSpecification.TopRowFilter != null)
         {
@@ -45,7 +45,7 @@ internal sealed class MergeFormatter : IComfortableMergeFormatter
             }
         }
 
-        if (!flag)
+        if (!srcCteOnly)
         {
             stringBuilder.AppendLine(" " + _style.ApplyKeywordCase("INTO"));
         }
@@ -55,39 +55,39 @@ internal sealed class MergeFormatter : IComfortableMergeFormatter
         }
 
         IList<TSqlParserToken> scriptTokenStream = mergeSpecification.ScriptTokenStream;
-        StringBuilder stringBuilder2 = new StringBuilder();
+        StringBuilder targetText = new StringBuilder();
         for (int i = mergeSpecification.Target.FirstTokenIndex; i < mergeSpecification.TableReference.FirstTokenIndex; i++)
         {
-            TSqlParserToken tSqlParserToken = scriptTokenStream[i];
-            if (tSqlParserToken.Text.Equals("USING", StringComparison.OrdinalIgnoreCase))
+            TSqlParserToken token = scriptTokenStream[i];
+            if (token.Text.Equals("USING", StringComparison.OrdinalIgnoreCase))
             {
                 break;
             }
 
-            if (!FormatterHelper.IsCommentToken(tSqlParserToken.TokenType))
+            if (!FormatterHelper.IsCommentToken(token.TokenType))
             {
-                if (FormatterHelper.IsKeywordToken(tSqlParserToken.TokenType))
+                if (FormatterHelper.IsKeywordToken(token.TokenType))
                 {
-                    stringBuilder2.Append(_style.ApplyKeywordCase(tSqlParserToken.Text));
+                    targetText.Append(_style.ApplyKeywordCase(token.Text));
                 }
                 else
                 {
-                    stringBuilder2.Append(tSqlParserToken.Text);
+                    targetText.Append(token.Text);
                 }
             }
         }
 
-        string value = FormatterHelper.NormalizeInlineWhitespace(stringBuilder2.ToString().Trim());
-        if (!flag)
+        string target = FormatterHelper.NormalizeInlineWhitespace(targetText.ToString().Trim());
+        if (!srcCteOnly)
         {
-            stringBuilder.AppendLine(FormatterHelper.Indent(indent2) + value);
+            stringBuilder.AppendLine(FormatterHelper.Indent(bodyCol) + target);
         }
         else
         {
-            stringBuilder.AppendLine(value);
+            stringBuilder.AppendLine(target);
         }
 
-        if (!flag)
+        if (!srcCteOnly)
         {
             stringBuilder.AppendLine(FormatterHelper.Indent(indent) + _style.ApplyKeywordCase("USING"));
         }
@@ -98,9 +98,9 @@ internal sealed class MergeFormatter : IComfortableMergeFormatter
 
         if (mergeSpecification.TableReference is NamedTableReference namedTableReference)
         {
-            if (!flag)
+            if (!srcCteOnly)
             {
-                stringBuilder.Append(FormatterHelper.Indent(indent2) + FormatterHelper.ExtractNodeText(namedTableReference.SchemaObject));
+                stringBuilder.Append(FormatterHelper.Indent(bodyCol) + FormatterHelper.ExtractNodeText(namedTableReference.SchemaObject));
             }
             else
             {
@@ -113,54 +113,44 @@ internal sealed class MergeFormatter : IComfortableMergeFormatter
         }
         else if (mergeSpecification.TableReference is QueryDerivedTable queryDerivedTable)
         {
-            stringBuilder.AppendLine(FormatterHelper.Indent(indent2) + "(");
-            FormatContext ctx2 = ctx with
+            stringBuilder.AppendLine(FormatterHelper.Indent(bodyCol) + "(");
+            FormatContext queryCtx = ctx with
             {
-                Indent = indent2 + ctx.IndentSize,
+                Indent = bodyCol + ctx.IndentSize,
                 AddSemicolon = false
             };
-            stringBuilder.AppendLine(_dispatcher.FormatNode(queryDerivedTable.QueryExpression, ctx2));
-            stringBuilder.Append(FormatterHelper.Indent(indent2) + ")");
+            stringBuilder.AppendLine(_dispatcher.FormatNode(queryDerivedTable.QueryExpression, queryCtx));
+            stringBuilder.Append(FormatterHelper.Indent(bodyCol) + ")");
             stringBuilder.Append(FormatterHelper.FormatTableAliasSuffix(queryDerivedTable, _style));
             stringBuilder.AppendLine();
         }
         else
         {
-            stringBuilder.AppendLine(FormatterHelper.Indent(indent2) + FormatterHelper.ExtractNodeText(mergeSpecification.TableReference, _style));
+            stringBuilder.AppendLine(FormatterHelper.Indent(bodyCol) + FormatterHelper.ExtractNodeText(mergeSpecification.TableReference, _style));
         }
 
-        if (!flag)
-        {
-            stringBuilder.Append(FormatterHelper.Indent(indent2) + _style.ApplyKeywordCase("ON") + " ");
-        }
-        else
-        {
-            stringBuilder.Append(FormatterHelper.Indent(indent2) + _style.ApplyKeywordCase("ON") + " ");
-        }
+        stringBuilder.Append(FormatterHelper.Indent(bodyCol) + _style.ApplyKeywordCase("ON") + " ");
 
-        stringBuilder.AppendLine(_expressionFormatter.FormatExpression(mergeSpecification.SearchCondition, ctx.AtIndent(indent2).WithInline(isInline: true) with
+        stringBuilder.AppendLine(_expressionFormatter.FormatExpression(mergeSpecification.SearchCondition, ctx.AtIndent(bodyCol).WithInline(isInline: true) with
         {
             SplitBooleanBinary = true
         }));
         foreach (MergeActionClause actionClause in mergeSpecification.ActionClauses)
         {
-            stringBuilder.Append(FormatMergeActionClause(actionClause, indent, indent2, ctx));
+            stringBuilder.Append(FormatMergeActionClause(actionClause, indent, bodyCol, ctx));
         }
 
         if (mergeSpecification.OutputIntoClause != null)
         {
             stringBuilder.AppendLine(FormatterHelper.Indent(indent) + _style.ApplyKeywordCase("OUTPUT"));
-            stringBuilder.AppendLine(FormatterHelper.Indent(indent2) + FormatMergeOutputColumns(mergeSpecification.OutputIntoClause.SelectColumns));
-            string value2 = _style.ApplyKeywordCase("INTO") + " " + FormatterHelper.ExtractNodeText(mergeSpecification.OutputIntoClause.IntoTable);
+            stringBuilder.AppendLine(FormatterHelper.Indent(bodyCol) + FormatMergeOutputColumns(mergeSpecification.OutputIntoClause.SelectColumns));
+            string outputInto = _style.ApplyKeywordCase("INTO") + " " + FormatterHelper.ExtractNodeText(mergeSpecification.OutputIntoClause.IntoTable);
             if (mergeSpecification.OutputIntoClause.IntoTableColumns?.Count > 0)
             {
-                value2 = value2 + " (" + string.Join(", ", mergeSpecification.OutputIntoClause.IntoTableColumns.Select(delegate (ColumnReferenceExpression c)
-            {
-                return FormatterHelper.ExtractNodeText(c);
-            })) + ")";
+                outputInto = outputInto + " (" + string.Join(", ", mergeSpecification.OutputIntoClause.IntoTableColumns.Select(c => FormatterHelper.ExtractNodeText(c))) + ")";
             }
 
-            stringBuilder.Append(FormatterHelper.Indent(indent2) + value2);
+            stringBuilder.Append(FormatterHelper.Indent(bodyCol) + outputInto);
             if (mergeSpecification.OutputClause != null)
             {
                 stringBuilder.AppendLine();
@@ -170,7 +160,7 @@ internal sealed class MergeFormatter : IComfortableMergeFormatter
         if (mergeSpecification.OutputClause != null)
         {
             stringBuilder.AppendLine(FormatterHelper.Indent(indent) + _style.ApplyKeywordCase("OUTPUT"));
-            stringBuilder.Append(FormatterHelper.Indent(indent2) + FormatMergeOutputColumns(mergeSpecification.OutputClause.SelectColumns));
+            stringBuilder.Append(FormatterHelper.Indent(bodyCol) + FormatMergeOutputColumns(mergeSpecification.OutputClause.SelectColumns));
         }
 
         stringBuilder.Append(FormatterHelper.FormatStatementOptionClause(stmt.OptimizerHints, indent, _style, _dispatcher.FormatOptimizerHint));
@@ -185,10 +175,8 @@ internal sealed class MergeFormatter : IComfortableMergeFormatter
 
     private string FormatMergeOutputColumns(IList<SelectElement> selectColumns)
     {
-        return string.Join(", ", selectColumns.Select(delegate (SelectElement c)
-        {
-            return FormatterHelper.ExtractNodeText(c).Replace("$action", _style.ApplyKeywordCase("$ACTION"), StringComparison.OrdinalIgnoreCase);
-        }));
+        return string.Join(", ", selectColumns.Select(c =>
+            FormatterHelper.ExtractNodeText(c).Replace("$action", _style.ApplyKeywordCase("$ACTION"), StringComparison.OrdinalIgnoreCase)));
     }
 
     private string FormatMergeActionClause(MergeActionClause clause, int indent, int bodyCol, FormatContext ctx)
@@ -227,15 +215,15 @@ internal sealed class MergeFormatter : IComfortableMergeFormatter
                 break;
             case InsertMergeAction insertMergeAction:
                 {
-                    int num = bodyCol + ctx.IndentSize;
+                    int listCol = bodyCol + ctx.IndentSize;
                     stringBuilder.Append(FormatterHelper.Indent(bodyCol) + _style.ApplyKeywordCase("INSERT"));
                     if (insertMergeAction.Columns.Count > 0)
                     {
                         stringBuilder.AppendLine();
-                        stringBuilder.AppendLine(FormatterHelper.Indent(num) + "(");
+                        stringBuilder.AppendLine(FormatterHelper.Indent(listCol) + "(");
                         for (int i = 0; i < insertMergeAction.Columns.Count; i++)
                         {
-                            stringBuilder.Append(FormatterHelper.Indent(num + ctx.IndentSize) + FormatterHelper.ExtractNodeText(insertMergeAction.Columns[i]));
+                            stringBuilder.Append(FormatterHelper.Indent(listCol + ctx.IndentSize) + FormatterHelper.ExtractNodeText(insertMergeAction.Columns[i]));
                             if (i < insertMergeAction.Columns.Count - 1)
                             {
                                 stringBuilder.AppendLine(",");
@@ -246,7 +234,7 @@ internal sealed class MergeFormatter : IComfortableMergeFormatter
                             }
                         }
 
-                        stringBuilder.AppendLine(FormatterHelper.Indent(num) + ")");
+                        stringBuilder.AppendLine(FormatterHelper.Indent(listCol) + ")");
                     }
                     else
                     {
@@ -260,14 +248,13 @@ internal sealed class MergeFormatter : IComfortableMergeFormatter
                     }
 
                     stringBuilder.AppendLine(FormatterHelper.Indent(bodyCol) + _style.ApplyKeywordCase("VALUES"));
-                    stringBuilder.AppendLine(FormatterHelper.Indent(num) + "(");
-                    ValuesInsertSource valuesInsertSource = insertMergeAction.Source as ValuesInsertSource;
-                    if (valuesInsertSource != null)
+                    stringBuilder.AppendLine(FormatterHelper.Indent(listCol) + "(");
+                    if (insertMergeAction.Source is ValuesInsertSource valuesInsertSource)
                     {
                         IList<ScalarExpression> columnValues = valuesInsertSource.RowValues[0].ColumnValues;
                         for (int j = 0; j < columnValues.Count; j++)
                         {
-                            stringBuilder.Append(FormatterHelper.Indent(num + ctx.IndentSize) + _expressionFormatter.FormatExpression(columnValues[j], ctx.AtIndent(num + ctx.IndentSize).WithInline(isInline: false)));
+                            stringBuilder.Append(FormatterHelper.Indent(listCol + ctx.IndentSize) + _expressionFormatter.FormatExpression(columnValues[j], ctx.AtIndent(listCol + ctx.IndentSize).WithInline(isInline: false)));
                             if (j < columnValues.Count - 1)
                             {
                                 stringBuilder.AppendLine(",");
@@ -279,7 +266,7 @@ internal sealed class MergeFormatter : IComfortableMergeFormatter
                         }
                     }
 
-                    stringBuilder.Append(FormatterHelper.Indent(num) + ")");
+                    stringBuilder.Append(FormatterHelper.Indent(listCol) + ")");
                     stringBuilder.AppendLine();
                     break;
                 }
@@ -294,47 +281,48 @@ internal sealed class MergeFormatter : IComfortableMergeFormatter
     private string FormatSetClauses(IList<SetClause> setClauses, int bodyCol, FormatContext ctx)
     {
         StringBuilder stringBuilder = new StringBuilder();
-        List<(string LeftText, AssignmentSetClause SetNode, string FullText)> list = [];
+        List<(string LeftText, AssignmentSetClause SetNode, string FullText)> items = [];
         foreach (SetClause setClause in setClauses)
         {
             if (setClause is AssignmentSetClause assignmentSetClause)
             {
-                string item = FormatterHelper.ExtractNodeText((TSqlFragment)assignmentSetClause.Column ?? (TSqlFragment)assignmentSetClause.Variable ?? assignmentSetClause).Trim();
-                list.Add((item, assignmentSetClause, null));
+                string leftText = FormatterHelper.ExtractNodeText(assignmentSetClause.Column ?? (TSqlFragment)assignmentSetClause.Variable ?? assignmentSetClause).Trim();
+                items.Add((leftText, assignmentSetClause, null));
             }
             else if (setClause is FunctionCallSetClause)
             {
                 string text = FormatterHelper.ExtractNodeText(setClause, _style);
-                list.Add((text, null, text));
+                items.Add((text, null, text));
             }
         }
 
-        if (list.Count == 0)
+        if (items.Count == 0)
         {
             return string.Empty;
         }
 
-        List<(string LeftText, AssignmentSetClause SetNode, string FullText)> list2 = list.Where(((string LeftText, AssignmentSetClause SetNode, string FullText) a) => a.SetNode != null).ToList();
-        int num = ((list2.Count > 0) ? list2.Max(((string LeftText, AssignmentSetClause SetNode, string FullText) a) => a.LeftText.Length) : 0);
-        int num2 = ((list2.Count > 0) ? list2.Min(((string LeftText, AssignmentSetClause SetNode, string FullText) a) => a.LeftText.Length) : 0);
-        bool flag = !list2.Any(((string LeftText, AssignmentSetClause SetNode, string FullText) a) => a.LeftText.Contains('[') || a.LeftText.Contains(']')) && num >= 10 && (list2.Count > 2 || num - num2 <= 2);
-        for (int i = 0; i < list.Count; i++)
+        List<(string LeftText, AssignmentSetClause SetNode, string FullText)> assignments = items.Where(a => a.SetNode != null).ToList();
+        int maxLeftLength = assignments.Count > 0 ? assignments.Max(a => a.LeftText.Length) : 0;
+        int minLeftLength = assignments.Count > 0 ? assignments.Min(a => a.LeftText.Length) : 0;
+        bool align = !assignments.Any(a => a.LeftText.Contains('[') || a.LeftText.Contains(']')) && maxLeftLength >= 10 && (assignments.Count > 2 || maxLeftLength - minLeftLength <= 2);
+        for (int i = 0; i < items.Count; i++)
         {
-            if (list[i].SetNode == null && list[i].FullText != null)
+            if (items[i].SetNode == null && items[i].FullText != null)
             {
-                stringBuilder.Append(FormatterHelper.Indent(bodyCol) + list[i].FullText);
+                stringBuilder.Append(FormatterHelper.Indent(bodyCol) + items[i].FullText);
             }
             else
             {
-                (string leftText, AssignmentSetClause setNode, string _) = list[i];
-                string text2 = (flag ? leftText.PadRight(num) : leftText);
-                string text4 = FormatterHelper.AssignmentOperatorText(setNode, setNode.AssignmentKind);
-                int indent = bodyCol + text2.Length + text4.Length + 2;
-                string text3 = ((setNode.NewValue is SearchedCaseExpression) ? _expressionFormatter.FormatExpression(setNode.NewValue, ctx.AtIndent(indent).WithInline(isInline: false)) : ((setNode.NewValue is SimpleCaseExpression) ? _expressionFormatter.FormatExpression(setNode.NewValue, ctx.AtIndent(indent).WithInline(isInline: false)) : ((!(setNode.NewValue is BinaryExpression expr) || !FormatterHelper.ContainsCaseExpression(expr)) ? _expressionFormatter.FormatExpression(setNode.NewValue, ctx.AtIndent(indent).WithInline(isInline: true)) : _expressionFormatter.FormatExpression(expr, ctx.AtIndent(indent).WithInline(isInline: false)))));
-                stringBuilder.Append(FormatterHelper.Indent(bodyCol) + text2 + " " + text4 + " " + text3);
+                (string leftText, AssignmentSetClause setNode, string _) = items[i];
+                string targetText = align ? leftText.PadRight(maxLeftLength) : leftText;
+                string opText = FormatterHelper.AssignmentOperatorText(setNode, setNode.AssignmentKind);
+                int indent = bodyCol + targetText.Length + opText.Length + 2;
+                bool containsCase = setNode.NewValue is SearchedCaseExpression or SimpleCaseExpression || (setNode.NewValue is BinaryExpression expr && FormatterHelper.ContainsCaseExpression(expr));
+                string valueText = _expressionFormatter.FormatExpression(setNode.NewValue, ctx.AtIndent(indent).WithInline(isInline: !containsCase));
+                stringBuilder.Append(FormatterHelper.Indent(bodyCol) + targetText + " " + opText + " " + valueText);
             }
 
-            if (i < list.Count - 1)
+            if (i < items.Count - 1)
             {
                 stringBuilder.AppendLine(",");
             }
@@ -367,21 +355,18 @@ internal sealed class MergeFormatter : IComfortableMergeFormatter
             if (cte.Columns.Count > 0)
             {
                 stringBuilder.Append(" (");
-                stringBuilder.Append(string.Join(", ", cte.Columns.Select(delegate (Identifier c)
-                {
-                    return FormatterHelper.FormatIdentifier(c);
-                })));
+                stringBuilder.Append(string.Join(", ", cte.Columns.Select(c => FormatterHelper.FormatIdentifier(c))));
                 stringBuilder.Append(')');
             }
 
             stringBuilder.AppendLine(" " + _style.ApplyKeywordCase("AS"));
             stringBuilder.AppendLine(FormatterHelper.Indent(indent) + "(");
-            FormatContext item = ctx with
+            FormatContext cteCtx = ctx with
             {
                 Indent = indent + ctx.IndentSize,
                 AddSemicolon = false
             };
-            stringBuilder.AppendLine(_dispatcher.FormatNode(cte.QueryExpression, item));
+            stringBuilder.AppendLine(_dispatcher.FormatNode(cte.QueryExpression, cteCtx));
             stringBuilder.Append(FormatterHelper.Indent(indent) + ")");
         }
 
