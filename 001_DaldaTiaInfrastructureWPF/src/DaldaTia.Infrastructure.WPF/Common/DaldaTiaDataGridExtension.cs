@@ -8,7 +8,6 @@ using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Data;
 using System.Windows.Threading;
-using DaldaTia.Infrastructure.WPF;
 
 namespace DaldaTia.Infrastructure.WPF;
 
@@ -123,11 +122,10 @@ public static class DaldaTiaDataGridExtension
     {
         // Columns that already rendered contribute their real ActualWidth;
         // columns not yet laid out fall back to their declared DisplayValue.
-        double FixedColumnWidth(int i) => grid.Columns.Skip(fixedColumnStartIndex).Sum(
+        var fixedWidth = grid.Columns.Skip(fixedColumnStartIndex).Sum(
             column => column.ActualWidth > 0
                 ? column.ActualWidth
                 : column.Width.DisplayValue);
-        var fixedWidth = FixedColumnWidth(0);
 
         // Reserve room for the vertical scrollbar and a small border.
         var remaining = availableWidth - fixedWidth - SystemParameters.VerticalScrollBarWidth - 2;

@@ -13,11 +13,10 @@ public abstract class DaldaTiaBaseWindow : Window
     // reads "<Title> Smart Help".
     public string DaldaTiaToolTipSmartHelpHeader => Title + " Smart Help";
 
-    protected static void HideToolbarOverflowGrid(ToolBar senderToolBar)
+    protected static void HideToolbarOverflowGrid(ToolBar toolBar)
     {
-        if (senderToolBar != null)
+        if (toolBar != null)
         {
-            var toolBar = senderToolBar;
             if (toolBar.Template.FindName("OverflowGrid", toolBar) is FrameworkElement overflowGrid)
             {
                 overflowGrid.Visibility = Visibility.Collapsed;
