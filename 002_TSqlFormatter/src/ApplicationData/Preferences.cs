@@ -17,7 +17,7 @@ public sealed class Preferences :
 
 	public static new Preferences Current => ( Preferences )Instance;
 
-	public static SettingsAll AllSettings => (Instance.MySettings).AllSettings;
+	public static SettingsAll AllSettings => Instance.MySettings.AllSettings;
 
 	#endregion
 

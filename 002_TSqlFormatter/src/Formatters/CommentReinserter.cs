@@ -58,11 +58,11 @@ internal static class CommentReinserter
 		// Baseline output of the style, parsed for its code-token sequence
 		var baseline                    = style.GenerateBaseline(root);
 		var parser                      = new TSql180Parser(true);
-		var basefragment                = parser.Parse(new StringReader(baseline), out _);
-		if (basefragment?.ScriptTokenStream == null)
+		var baseFragment                = parser.Parse(new StringReader(baseline), out _);
+		if (baseFragment?.ScriptTokenStream == null)
 			return formatted;
 
-		var baseCode                    = basefragment.ScriptTokenStream.Where(IsCodeToken).ToList();
+		var baseCode                    = baseFragment.ScriptTokenStream.Where(IsCodeToken).ToList();
 
 		// The formatted text itself, parsed, for line offsets
 		var fmtFragment                 = parser.Parse(new StringReader(formatted), out _);
@@ -121,7 +121,7 @@ internal static class CommentReinserter
 					var prev            = fmtCode[origToFinal[comment.PrevCodeIndex]];
 					var line            = GetLineForOffset(lineStarts, prev.Offset);
 					var prevCol         = prev.Offset - lineStarts[line] + (prev.Text?.Length ?? 0);
-					var pvtype          = origCode[comment.PrevCodeIndex].TokenType;
+					var prevType        = origCode[comment.PrevCodeIndex].TokenType;
 
 					if (text.Contains('\n'))
 						prevCol         = int.MaxValue;
@@ -133,7 +133,7 @@ internal static class CommentReinserter
 					}
 					else
 					{
-						if (pvtype == TSqlTokenType.RightParenthesis 
+						if (prevType == TSqlTokenType.RightParenthesis 
 							&& line > 0 
 							&& lines[line] == ")")
 						{

@@ -42,8 +42,8 @@ internal sealed class ExpressionFormatter
             _ => ApplyBuiltInFunctionCasing(FormatterHelper.ExtractNodeText(expression, style))
         };
 
-        if (expression is PrimaryExpression pe2 && pe2.Collation is not null && !result.EndsWith(pe2.Collation.Value, StringComparison.OrdinalIgnoreCase))
-            result = result + " " + style.ApplyKeywordCase("COLLATE") + " " + pe2.Collation.Value;
+        if (expression is PrimaryExpression primary && primary.Collation is not null && !result.EndsWith(primary.Collation.Value, StringComparison.OrdinalIgnoreCase))
+            result = result + " " + style.ApplyKeywordCase("COLLATE") + " " + primary.Collation.Value;
 
         return result;
     }
@@ -126,8 +126,8 @@ internal sealed class ExpressionFormatter
         var sb = new StringBuilder();
         sb.AppendLine("(");
         var subqueryCtx = ctx with { Indent = ctx.Indent + ctx.IndentSize, AddSemicolon = false };
-        var innerQuery2 = dispatcher.FormatNode(ssq.QueryExpression, subqueryCtx);
-        sb.AppendLine(innerQuery2);
+        var indentedQuery = dispatcher.FormatNode(ssq.QueryExpression, subqueryCtx);
+        sb.AppendLine(indentedQuery);
         sb.Append(FormatterHelper.Indent(ctx.Indent) + ")");
         return sb.ToString();
     }
@@ -719,17 +719,14 @@ internal sealed class ExpressionFormatter
         if (op is null)
             return FormatterHelper.ExtractNodeText(be, style);
 
-        bool firstIsCase = firstHasCase;
-        bool secondIsCase = secondHasCase;
-
         string firstText = FormatExpression(be.FirstExpression, ctx.WithInline(true));
 
-        if (firstIsCase && secondIsCase)
+        if (firstHasCase && secondHasCase)
         {
             string secondText = FormatExpression(be.SecondExpression, ctx.WithInline(true));
             return firstText + " " + op + Environment.NewLine + FormatterHelper.Indent(ctx.Indent) + secondText;
         }
-        if (firstIsCase)
+        if (firstHasCase)
         {
             string secondText = FormatExpression(be.SecondExpression, ctx.WithInline(true));
             return firstText + " " + op + " " + secondText;

@@ -549,7 +549,7 @@ static class FormatterHelper
             return text;
         }
 
-        string after = text.Substring(lastParen + 1).TrimEnd().TrimStart();
+        string after = text.Substring(lastParen + 1).Trim();
         if (after.Equals(aliasText, StringComparison.OrdinalIgnoreCase))
         {
             return text.Substring(0, lastParen + 1) + " " + style.ApplyKeywordCase("AS") + " " + aliasText;
@@ -642,7 +642,7 @@ static class FormatterHelper
                     j++;
                 }
 
-                if (j + words[1].Length > text.Length || !text.Substring(j, j + words[1].Length - j).Equals(words[1], StringComparison.OrdinalIgnoreCase))
+                if (j + words[1].Length > text.Length || !text.Substring(j, words[1].Length).Equals(words[1], StringComparison.OrdinalIgnoreCase))
                 {
                     i = j;
                     continue;
@@ -835,7 +835,7 @@ static class FormatterHelper
             return string.Empty;
         }
 
-        var sb = new System.Text.StringBuilder();
+        var sb = new StringBuilder();
         for (int i = StartTokenIndex(node); i <= node.LastTokenIndex; i++)
         {
             if (!IsCommentToken(tokens[i].TokenType))

@@ -283,9 +283,9 @@ internal class QuerySpecFormatter
             result.Append(FormatterHelper.Indent(bodyCol));
 
         // When the OFFSET/FETCH clause is approximate, keep the elements on one line
-        var stayInlineXS = _style.AlignClauseBodies && qs.OffsetClause is { WithApproximate: true };
+        var approximateFetchInline = _style.AlignClauseBodies && qs.OffsetClause is { WithApproximate: true };
 
-        if (stayInlineXS)
+        if (approximateFetchInline)
             result.Append(EmitSelectElementsInline(qs.SelectElements, ctx));
         else
             result.Append(EmitSelectElements(qs.SelectElements, bodyCol, ctx));

@@ -62,7 +62,7 @@ public static class SqlFormatHelper
                 // actually typed.
                 var originalLine = SqlBatchSeparator.ToOriginalLine(error.Line, injectedLines);
                 details.AppendLine("\tLine: " + originalLine + ", Column: " + error.Column);
-                details.AppendLine("\t" + error.Message + "");
+                details.AppendLine("\t" + error.Message);
                 details.AppendLine();
             }
 
@@ -81,7 +81,7 @@ public static class SqlFormatHelper
 
             errors.AppendLine("/*");
             errors.AppendLine("\tSQL could not be normalised for formatting.");
-            errors.AppendLine("\tReason: " + ex.GetType().Name + ": " + ex.Message + "");
+            errors.AppendLine("\tReason: " + ex.GetType().Name + ": " + ex.Message);
             errors.AppendLine();
             errors.AppendLine("\tWe'd appreciate you reporting this issue to the developer.");
             errors.AppendLine("\tOriginal SQL is shown below.");

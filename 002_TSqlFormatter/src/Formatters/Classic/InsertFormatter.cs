@@ -14,12 +14,12 @@ namespace DaldaTia.Utilities.TSqlFormatter.Formatters.Classic;
 /// </summary>
 internal sealed class InsertFormatter : Formatters.InsertFormatter
 {
-    private Formatters.QuerySpecFormatter fq;
+    private Formatters.QuerySpecFormatter _comfortableQuerySpecFormatter;
 
     public InsertFormatter(SqlNodeFormatter dispatcher, StyleBase style, FallbackFormatter fallback, Formatters.QuerySpecFormatter querySpecFormatter, ExpressionFormatter expressionFormatter, Formatters.QuerySpecFormatter comfortableQuerySpecFormatter)
         : base(dispatcher, style, fallback, querySpecFormatter, expressionFormatter)
     {
-        fq = comfortableQuerySpecFormatter;
+        _comfortableQuerySpecFormatter = comfortableQuerySpecFormatter;
     }
 
     public override string FormatInsertStatement(InsertStatement ins, FormatContext ctx)
@@ -275,7 +275,7 @@ internal sealed class InsertFormatter : Formatters.InsertFormatter
 
     private string FormatQueryExpressionForInsert(QueryExpression queryExpression, FormatContext ctx, bool useComfortableLayout)
     {
-        var formatter = useComfortableLayout ? fq : QuerySpecFormatter;
+        var formatter = useComfortableLayout ? _comfortableQuerySpecFormatter : QuerySpecFormatter;
         string result = queryExpression switch
         {
             QuerySpecification qs => formatter.FormatQuerySpec(qs, ctx),

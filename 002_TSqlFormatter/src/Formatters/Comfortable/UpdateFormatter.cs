@@ -23,7 +23,7 @@ internal sealed class UpdateFormatter : IComfortableUpdateFormatter
 
         var sb = new System.Text.StringBuilder();
         var bodyCol = ctx.Indent;
-        var comfortable = bodyCol + ctx.IndentSize;
+        var bodyIndent = bodyCol + ctx.IndentSize;
 
         var updateSpec = stmt.UpdateSpecification;
         if (stmt.WithCtesAndXmlNamespaces != null)
@@ -57,30 +57,30 @@ internal sealed class UpdateFormatter : IComfortableUpdateFormatter
             else
             {
                 sb.AppendLine();
-                sb.AppendLine(FormatterHelper.Indent(comfortable) + alias + hints);
+                sb.AppendLine(FormatterHelper.Indent(bodyIndent) + alias + hints);
             }
         }
         else if (updateSpec.Target is not null)
         {
             sb.AppendLine();
-            sb.AppendLine(FormatterHelper.Indent(comfortable) + FormatterHelper.ExtractNodeText(updateSpec.Target, _style).Trim());
+            sb.AppendLine(FormatterHelper.Indent(bodyIndent) + FormatterHelper.ExtractNodeText(updateSpec.Target, _style).Trim());
         }
         else
         {
             sb.AppendLine();
         }
         sb.AppendLine(FormatterHelper.Indent(bodyCol) + _style.ApplyKeywordCase("SET"));
-        sb.Append(FormatSetClauses(updateSpec.SetClauses, comfortable, ctx));
+        sb.Append(FormatSetClauses(updateSpec.SetClauses, bodyIndent, ctx));
 
         if (updateSpec.OutputIntoClause is not null)
         {
             sb.AppendLine();
             sb.AppendLine(FormatterHelper.Indent(bodyCol) + _style.ApplyKeywordCase("OUTPUT"));
-            sb.Append(FormatOutputColumns(updateSpec.OutputIntoClause.SelectColumns, comfortable));
+            sb.Append(FormatOutputColumns(updateSpec.OutputIntoClause.SelectColumns, bodyIndent));
             sb.AppendLine();
             sb.Append(FormatterHelper.Indent(bodyCol) + _style.ApplyKeywordCase("INTO"));
             sb.AppendLine();
-            sb.Append(FormatterHelper.Indent(comfortable) + FormatterHelper.ExtractNodeText(updateSpec.OutputIntoClause.IntoTable));
+            sb.Append(FormatterHelper.Indent(bodyIndent) + FormatterHelper.ExtractNodeText(updateSpec.OutputIntoClause.IntoTable));
 
             if (updateSpec.OutputIntoClause.IntoTableColumns?.Count > 0)
                 sb.Append(" (" + string.Join(", ", updateSpec.OutputIntoClause.IntoTableColumns.Select(c => FormatterHelper.ExtractNodeText(c))) + ")");
@@ -89,24 +89,24 @@ internal sealed class UpdateFormatter : IComfortableUpdateFormatter
         {
             sb.AppendLine();
             sb.AppendLine(FormatterHelper.Indent(bodyCol) + _style.ApplyKeywordCase("OUTPUT"));
-            sb.Append(FormatOutputColumns(updateSpec.OutputClause.SelectColumns, comfortable));
+            sb.Append(FormatOutputColumns(updateSpec.OutputClause.SelectColumns, bodyIndent));
         }
 
         if (updateSpec.FromClause is not null)
         {
             sb.AppendLine();
             sb.AppendLine(FormatterHelper.Indent(bodyCol) + _style.ApplyKeywordCase("FROM"));
-            sb.Append(FormatterHelper.Indent(comfortable));
-            sb.Append(_fromFormatter.FormatFromClause(updateSpec.FromClause, comfortable, ctx.AtIndent(comfortable)));
+            sb.Append(FormatterHelper.Indent(bodyIndent));
+            sb.Append(_fromFormatter.FormatFromClause(updateSpec.FromClause, bodyIndent, ctx.AtIndent(bodyIndent)));
         }
 
         if (updateSpec.WhereClause is not null)
         {
             sb.AppendLine();
             sb.AppendLine(FormatterHelper.Indent(bodyCol) + _style.ApplyKeywordCase("WHERE"));
-            sb.Append(FormatterHelper.Indent(comfortable));
+            sb.Append(FormatterHelper.Indent(bodyIndent));
             sb.Append(FormatterHelper.FormatWhereCursor(updateSpec.WhereClause, _style)
-                ?? _expressionFormatter.FormatExpression(updateSpec.WhereClause.SearchCondition, ctx.AtIndent(comfortable).WithInline() with { SplitBooleanBinary = true }));
+                ?? _expressionFormatter.FormatExpression(updateSpec.WhereClause.SearchCondition, ctx.AtIndent(bodyIndent).WithInline() with { SplitBooleanBinary = true }));
         }
 
         sb.Append(FormatterHelper.FormatStatementOptionClause(stmt.OptimizerHints, bodyCol, _style, _dispatcher.FormatOptimizerHint));
