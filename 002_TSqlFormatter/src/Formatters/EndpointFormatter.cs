@@ -33,7 +33,7 @@ namespace DaldaTia.Utilities.TSqlFormatter.Formatters
 	/// </summary>
 	internal sealed class EndpointFormatter
 	{
-		private StyleBase co;
+		private StyleBase _style;
 
 		/// <summary>
 		/// Known endpoint sub-keywords that should be uppercased.
@@ -99,17 +99,17 @@ namespace DaldaTia.Utilities.TSqlFormatter.Formatters
 		}
 		public EndpointFormatter(StyleBase style)
 		{
-			co = style;
+			_style = style;
 		}
 
 		public string FormatEndpoint(CreateEndpointStatement node, FormatContext ctx)
 		{
 			if (node.ScriptTokenStream == null)
-				return FormatterHelper.ExtractNodeText(node, co);
+				return FormatterHelper.ExtractNodeText(node, _style);
 
 			EndpointParts parts = ParseEndpointParts(node);
 
-			if (co.AlignClauseBodies)
+			if (_style.AlignClauseBodies)
 				return FormatClassic(parts, ctx);
 
 			return FormatComfortable(parts, ctx);
@@ -125,16 +125,16 @@ namespace DaldaTia.Utilities.TSqlFormatter.Formatters
 			string asIndent = FormatterHelper.Indent(ctx.Indent);
 			string clauseIndent = FormatterHelper.Indent(ctx.Indent + ctx.IndentSize);
 
-			sb.Append(asIndent + co.ApplyKeywordCase("CREATE ENDPOINT") + " " + parts.Name);
+			sb.Append(asIndent + _style.ApplyKeywordCase("CREATE ENDPOINT") + " " + parts.Name);
 
 			if (parts.Authorization != null)
-				sb.Append(Environment.NewLine + clauseIndent + co.ApplyKeywordCase("AUTHORIZATION") + " " + parts.Authorization);
+				sb.Append(Environment.NewLine + clauseIndent + _style.ApplyKeywordCase("AUTHORIZATION") + " " + parts.Authorization);
 
 			if (parts.State != null)
-				sb.Append(Environment.NewLine + clauseIndent + co.ApplyKeywordCase("STATE") + " = " + co.ApplyKeywordCase(parts.State));
+				sb.Append(Environment.NewLine + clauseIndent + _style.ApplyKeywordCase("STATE") + " = " + _style.ApplyKeywordCase(parts.State));
 
 			// AS TCP ( - clause body hangs off 'AS <protocol> ('
-			string asText = co.ApplyKeywordCase("AS") + " " + co.ApplyKeywordCase(parts.Protocol);
+			string asText = _style.ApplyKeywordCase("AS") + " " + _style.ApplyKeywordCase(parts.Protocol);
 			string asLine = clauseIndent + asText + " (";
 			int openParenCol = asLine.Length - 1;
 			int itemIndentLen = openParenCol + 4;
@@ -154,11 +154,11 @@ namespace DaldaTia.Utilities.TSqlFormatter.Formatters
 			// FOR SOAP / FOR TSQL / FOR SERVICE_BROKER()
 			if (parts.Language.Equals("TSQL", StringComparison.OrdinalIgnoreCase))
 			{
-				sb.Append(Environment.NewLine + clauseIndent + co.ApplyKeywordCase("FOR") + " " + co.ApplyKeywordCase("TSQL") + "()");
+				sb.Append(Environment.NewLine + clauseIndent + _style.ApplyKeywordCase("FOR") + " " + _style.ApplyKeywordCase("TSQL") + "()");
 			}
 			else
 			{
-				string forText = co.ApplyKeywordCase("FOR") + " " + co.ApplyKeywordCase(NormalizeLanguage(parts.Language));
+				string forText = _style.ApplyKeywordCase("FOR") + " " + _style.ApplyKeywordCase(NormalizeLanguage(parts.Language));
 				string forLine = clauseIndent + forText + " (";
 				int fOpenParenCol = forLine.Length - 1;
 				int fItemIndentLen = fOpenParenCol + 4;
@@ -192,24 +192,24 @@ namespace DaldaTia.Utilities.TSqlFormatter.Formatters
 			string itemIndent = FormatterHelper.Indent(ctx.Indent + ctx.IndentSize);
 
 			// CREATE ENDPOINT
-			sb.Append(indent + co.ApplyKeywordCase("CREATE ENDPOINT"));
+			sb.Append(indent + _style.ApplyKeywordCase("CREATE ENDPOINT"));
 			sb.Append(Environment.NewLine + itemIndent + parts.Name);
 
 			// AUTHORIZATION
 			if (parts.Authorization != null)
 			{
-				sb.Append(Environment.NewLine + indent + co.ApplyKeywordCase("AUTHORIZATION"));
+				sb.Append(Environment.NewLine + indent + _style.ApplyKeywordCase("AUTHORIZATION"));
 				sb.Append(Environment.NewLine + itemIndent + parts.Authorization);
 			}
 
 			// STATE
 			if (parts.State != null)
 			{
-				sb.Append(Environment.NewLine + indent + co.ApplyKeywordCase("STATE") + " = " + co.ApplyKeywordCase(parts.State));
+				sb.Append(Environment.NewLine + indent + _style.ApplyKeywordCase("STATE") + " = " + _style.ApplyKeywordCase(parts.State));
 			}
 
 			// AS TCP (  -  protocol with options
-			sb.Append(Environment.NewLine + indent + co.ApplyKeywordCase("AS") + " " + co.ApplyKeywordCase(parts.Protocol));
+			sb.Append(Environment.NewLine + indent + _style.ApplyKeywordCase("AS") + " " + _style.ApplyKeywordCase(parts.Protocol));
 			sb.Append(Environment.NewLine + indent + "(");
 
 			for (int i = 0; i < parts.ProtocolOptions.Count; i++)
@@ -224,11 +224,11 @@ namespace DaldaTia.Utilities.TSqlFormatter.Formatters
 			// FOR SOAP / FOR TSQL / FOR SERVICE_BROKER()
 			if (parts.Language.Equals("TSQL", StringComparison.OrdinalIgnoreCase))
 			{
-				sb.Append(Environment.NewLine + indent + co.ApplyKeywordCase("FOR") + " " + co.ApplyKeywordCase("TSQL") + "()");
+				sb.Append(Environment.NewLine + indent + _style.ApplyKeywordCase("FOR") + " " + _style.ApplyKeywordCase("TSQL") + "()");
 			}
 			else
 			{
-				sb.Append(Environment.NewLine + indent + co.ApplyKeywordCase("FOR") + " " + co.ApplyKeywordCase(NormalizeLanguage(parts.Language)));
+				sb.Append(Environment.NewLine + indent + _style.ApplyKeywordCase("FOR") + " " + _style.ApplyKeywordCase(NormalizeLanguage(parts.Language)));
 				sb.Append(Environment.NewLine + indent + "(");
 
 				for (int i = 0; i < parts.LanguageOptions.Count; i++)
@@ -256,13 +256,13 @@ namespace DaldaTia.Utilities.TSqlFormatter.Formatters
 
 			if (option.IsWebMethod)
 			{
-				sb.Append(co.ApplyKeywordCase("WEBMETHOD") + " ");
+				sb.Append(_style.ApplyKeywordCase("WEBMETHOD") + " ");
 				sb.Append(option.WebMethodName);
 				sb.Append('(');
 				for (int i = 0; i < option.SubOptions.Count; i++)
 				{
 					if (i > 0) sb.Append(", ");
-					sb.Append(co.ApplyKeywordCase(option.SubOptions[i].Name));
+					sb.Append(_style.ApplyKeywordCase(option.SubOptions[i].Name));
 					// Sub-options are always written with an equals sign.
 					sb.Append(" = ");
 					sb.Append(FormatSimpleValue(option.SubOptions[i].Value));
@@ -271,7 +271,7 @@ namespace DaldaTia.Utilities.TSqlFormatter.Formatters
 			}
 			else
 			{
-				sb.Append(co.ApplyKeywordCase(option.Name));
+				sb.Append(_style.ApplyKeywordCase(option.Name));
 				if (option.HasEquals)
 				{
 					sb.Append(" = ");
@@ -293,7 +293,7 @@ namespace DaldaTia.Utilities.TSqlFormatter.Formatters
 				string inner = value.Substring(1, value.Length - 2);
 				List<string> items = inner.Split(',')
 					.Select(s => s.Trim()).ToList();
-				items = items.Select(item => IsKeywordValue(item) ? co.ApplyKeywordCase(item) : item).ToList();
+				items = items.Select(item => IsKeywordValue(item) ? _style.ApplyKeywordCase(item) : item).ToList();
 				items = SortListValues(items);
 				return "(" + string.Join(", ", items) + ")";
 			}
@@ -310,13 +310,13 @@ namespace DaldaTia.Utilities.TSqlFormatter.Formatters
 			else if (value.Contains(' '))
 			{
 				// Multi-word value - apply keyword case to each word
-				IEnumerable<string> words = value.Split(' ').Select(w => IsKeywordValue(w) ? co.ApplyKeywordCase(w) : w);
+				IEnumerable<string> words = value.Split(' ').Select(w => IsKeywordValue(w) ? _style.ApplyKeywordCase(w) : w);
 				return string.Join(" ", words);
 			}
 			else if (IsKeywordValue(value))
 			{
 				// Single keyword value
-				return co.ApplyKeywordCase(value);
+				return _style.ApplyKeywordCase(value);
 			}
 			else
 			{

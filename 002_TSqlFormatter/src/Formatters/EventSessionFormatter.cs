@@ -29,11 +29,11 @@ namespace DaldaTia.Utilities.TSqlFormatter.Formatters;
 /// </summary>
 internal sealed class EventSessionFormatter
 {
-  private readonly StyleBase _cs;
+  private readonly StyleBase _style;
 
   public EventSessionFormatter(StyleBase style)
   {
-    _cs = style;
+    _style = style;
   }
 
   /// <summary>
@@ -42,11 +42,11 @@ internal sealed class EventSessionFormatter
   public string FormatCreateEventSession(CreateEventSessionStatement node, FormatContext ctx)
   {
     var tokens = node.ScriptTokenStream;
-    if (tokens is null) return FormatterHelper.ExtractNodeText(node, _cs);
+    if (tokens is null) return FormatterHelper.ExtractNodeText(node, _style);
 
     var parts = ParseEventSessionParts(tokens, node.FirstTokenIndex, node.LastTokenIndex);
 
-    if (_cs.AlignClauseBodies)
+    if (_style.AlignClauseBodies)
       return FormatClassic(parts, ctx);
 
     return FormatComfortable(parts, ctx);
@@ -58,9 +58,9 @@ internal sealed class EventSessionFormatter
   public string FormatDropEventSession(DropEventSessionStatement node, FormatContext ctx)
   {
     if (node.ScriptTokenStream is null)
-      return FormatterHelper.ExtractNodeText(node, _cs);
+      return FormatterHelper.ExtractNodeText(node, _style);
 
-    if (_cs.AlignClauseBodies)
+    if (_style.AlignClauseBodies)
       return FormatDropClassic(node, ctx);
 
     return FormatDropComfortable(node, ctx);
@@ -76,7 +76,7 @@ internal sealed class EventSessionFormatter
     var (name, scope) = ExtractDropParts(node);
 
     sb.Append(outerIndent);
-    sb.Append($"{_cs.ApplyKeywordCase("DROP EVENT SESSION")} {name} {_cs.ApplyKeywordCase("ON")} {_cs.ApplyKeywordCase(scope)}");
+    sb.Append($"{_style.ApplyKeywordCase("DROP EVENT SESSION")} {name} {_style.ApplyKeywordCase("ON")} {_style.ApplyKeywordCase(scope)}");
 
     if (ctx.AddSemicolon)
       sb.Append(';');
@@ -98,7 +98,7 @@ internal sealed class EventSessionFormatter
 
     // CREATE line
     sb.Append(outerIndent);
-    sb.Append($"{_cs.ApplyKeywordCase("CREATE EVENT SESSION")} {parts.Name} {_cs.ApplyKeywordCase("ON")} {_cs.ApplyKeywordCase(parts.Scope)}");
+    sb.Append($"{_style.ApplyKeywordCase("CREATE EVENT SESSION")} {parts.Name} {_style.ApplyKeywordCase("ON")} {_style.ApplyKeywordCase(parts.Scope)}");
 
     // ADD EVENT items
     for (var i = 0; i < parts.Events.Count; i++)
@@ -106,7 +106,7 @@ internal sealed class EventSessionFormatter
       var evt = parts.Events[i];
 
       sb.Append(Environment.NewLine);
-      sb.Append($"{outerIndent}{_cs.ApplyKeywordCase("ADD EVENT")} {evt.Name}");
+      sb.Append($"{outerIndent}{_style.ApplyKeywordCase("ADD EVENT")} {evt.Name}");
 
       if (evt.HasOptions)
         FormatEventOptionsClassic(sb, evt, ctx, hasMultiLineWhere);
@@ -121,14 +121,14 @@ internal sealed class EventSessionFormatter
       var target = parts.Targets[t];
 
       sb.Append(Environment.NewLine);
-      sb.Append($"{outerIndent}{_cs.ApplyKeywordCase("ADD TARGET")} {target.Name}");
+      sb.Append($"{outerIndent}{_style.ApplyKeywordCase("ADD TARGET")} {target.Name}");
 
       if (target.SetOptions.Count > 0)
       {
         sb.Append(Environment.NewLine);
         sb.Append($"{innerIndent}(");
         sb.Append(Environment.NewLine);
-        sb.Append($"{deepIndent}{_cs.ApplyKeywordCase("SET")} ");
+        sb.Append($"{deepIndent}{_style.ApplyKeywordCase("SET")} ");
         var valCol = ctx.Indent + ctx.IndentSize * 2 + 4; // after "SET "
         FormatSetValuesContinuation(sb, target.SetOptions, valCol);
         sb.Append(Environment.NewLine);
@@ -168,7 +168,7 @@ internal sealed class EventSessionFormatter
       if (evt.SetOptions.Count > 0)
       {
         sb.Append(Environment.NewLine);
-        sb.Append($"{deepIndent}{_cs.ApplyKeywordCase("SET").PadRight(keywordWidth)}");
+        sb.Append($"{deepIndent}{_style.ApplyKeywordCase("SET").PadRight(keywordWidth)}");
         var valCol = ctx.Indent + ctx.IndentSize * 2 + keywordWidth;
         FormatSetValuesContinuation(sb, evt.SetOptions, valCol);
       }
@@ -176,7 +176,7 @@ internal sealed class EventSessionFormatter
       if (evt.Actions.Count > 0)
       {
         sb.Append(Environment.NewLine);
-        sb.Append($"{deepIndent}{_cs.ApplyKeywordCase("ACTION").PadRight(keywordWidth)}");
+        sb.Append($"{deepIndent}{_style.ApplyKeywordCase("ACTION").PadRight(keywordWidth)}");
         var valCol = ctx.Indent + ctx.IndentSize * 2 + keywordWidth;
         FormatActionAlignedExpanded(sb, evt.Actions, valCol);
       }
@@ -184,7 +184,7 @@ internal sealed class EventSessionFormatter
       if (evt.WhereClause is not null)
       {
         sb.Append(Environment.NewLine);
-        sb.Append($"{deepIndent}{_cs.ApplyKeywordCase("WHERE").PadRight(keywordWidth)}");
+        sb.Append($"{deepIndent}{_style.ApplyKeywordCase("WHERE").PadRight(keywordWidth)}");
         var valCol = ctx.Indent + ctx.IndentSize * 2 + keywordWidth;
         FormatWhereValueClassic(sb, evt.WhereClause, valCol);
       }
@@ -195,7 +195,7 @@ internal sealed class EventSessionFormatter
       if (evt.SetOptions.Count > 0)
       {
         sb.Append(Environment.NewLine);
-        sb.Append($"{deepIndent}{_cs.ApplyKeywordCase("SET")} ");
+        sb.Append($"{deepIndent}{_style.ApplyKeywordCase("SET")} ");
         var valCol = ctx.Indent + ctx.IndentSize * 2 + 4;
         FormatSetValuesContinuation(sb, evt.SetOptions, valCol);
       }
@@ -203,7 +203,7 @@ internal sealed class EventSessionFormatter
       if (evt.Actions.Count > 0)
       {
         sb.Append(Environment.NewLine);
-        sb.Append($"{deepIndent}{_cs.ApplyKeywordCase("ACTION")} ");
+        sb.Append($"{deepIndent}{_style.ApplyKeywordCase("ACTION")} ");
         var afterAction = ctx.Indent + ctx.IndentSize * 2 + 7; // deepIndent + "ACTION "
         FormatActionSingleClauseClassic(sb, evt.Actions, afterAction, hasMultiLineWhere);
       }
@@ -211,7 +211,7 @@ internal sealed class EventSessionFormatter
       if (evt.WhereClause is not null)
       {
         sb.Append(Environment.NewLine);
-        sb.Append($"{deepIndent}{_cs.ApplyKeywordCase("WHERE")} ");
+        sb.Append($"{deepIndent}{_style.ApplyKeywordCase("WHERE")} ");
         var valCol = ctx.Indent + ctx.IndentSize * 2 + 6; // deepIndent + "WHERE "
         FormatWhereValueClassic(sb, evt.WhereClause, valCol);
       }
@@ -385,7 +385,7 @@ internal sealed class EventSessionFormatter
     if (totalItems >= 7)
     {
       sb.Append(Environment.NewLine);
-      sb.Append($"{outerIndent}{_cs.ApplyKeywordCase("WITH")}");
+      sb.Append($"{outerIndent}{_style.ApplyKeywordCase("WITH")}");
       sb.Append(Environment.NewLine);
       sb.Append($"{outerIndent}(");
       for (var i = 0; i < parts.WithOptions.Count; i++)
@@ -400,7 +400,7 @@ internal sealed class EventSessionFormatter
     else
     {
       sb.Append(Environment.NewLine);
-      sb.Append($"{innerIndent}{_cs.ApplyKeywordCase("WITH")}");
+      sb.Append($"{innerIndent}{_style.ApplyKeywordCase("WITH")}");
       sb.Append(Environment.NewLine);
       sb.Append($"{innerIndent}(");
       for (var i = 0; i < parts.WithOptions.Count; i++)
@@ -425,9 +425,9 @@ internal sealed class EventSessionFormatter
     var (name, scope) = ExtractDropParts(node);
 
     sb.Append(outerIndent);
-    sb.Append($"{_cs.ApplyKeywordCase("DROP EVENT SESSION")}");
+    sb.Append($"{_style.ApplyKeywordCase("DROP EVENT SESSION")}");
     sb.Append(Environment.NewLine);
-    sb.Append($"{clauseIndent}{name} {_cs.ApplyKeywordCase("ON")} {_cs.ApplyKeywordCase(scope)}");
+    sb.Append($"{clauseIndent}{name} {_style.ApplyKeywordCase("ON")} {_style.ApplyKeywordCase(scope)}");
 
     if (ctx.AddSemicolon)
       sb.Append(';');
@@ -446,9 +446,9 @@ internal sealed class EventSessionFormatter
     var deepIndent = FormatterHelper.Indent(ctx.Indent + ctx.IndentSize * 3);
 
     // CREATE line + name ON scope at +1
-    sb.Append(outerIndent + _cs.ApplyKeywordCase("CREATE EVENT SESSION"));
+    sb.Append(outerIndent + _style.ApplyKeywordCase("CREATE EVENT SESSION"));
     sb.Append(Environment.NewLine);
-    sb.Append($"{clauseIndent}{parts.Name} {_cs.ApplyKeywordCase("ON")} {_cs.ApplyKeywordCase(parts.Scope)}");
+    sb.Append($"{clauseIndent}{parts.Name} {_style.ApplyKeywordCase("ON")} {_style.ApplyKeywordCase(parts.Scope)}");
 
     // ADD EVENT items
     for (var i = 0; i < parts.Events.Count; i++)
@@ -456,7 +456,7 @@ internal sealed class EventSessionFormatter
       var evt = parts.Events[i];
 
       sb.Append(Environment.NewLine);
-      sb.Append($"{outerIndent}{_cs.ApplyKeywordCase("ADD EVENT")}");
+      sb.Append($"{outerIndent}{_style.ApplyKeywordCase("ADD EVENT")}");
       sb.Append(Environment.NewLine);
       sb.Append($"{clauseIndent}{evt.Name}");
 
@@ -473,7 +473,7 @@ internal sealed class EventSessionFormatter
       var target = parts.Targets[t];
 
       sb.Append(Environment.NewLine);
-      sb.Append($"{outerIndent}{_cs.ApplyKeywordCase("ADD TARGET")}");
+      sb.Append($"{outerIndent}{_style.ApplyKeywordCase("ADD TARGET")}");
       sb.Append(Environment.NewLine);
       sb.Append($"{clauseIndent}{target.Name}");
 
@@ -482,7 +482,7 @@ internal sealed class EventSessionFormatter
         sb.Append(Environment.NewLine);
         sb.Append($"{clauseIndent}(");
         sb.Append(Environment.NewLine);
-        sb.Append($"{innerIndent}{_cs.ApplyKeywordCase("SET")}");
+        sb.Append($"{innerIndent}{_style.ApplyKeywordCase("SET")}");
         for (var i = 0; i < target.SetOptions.Count; i++)
         {
           sb.Append(Environment.NewLine);
@@ -501,7 +501,7 @@ internal sealed class EventSessionFormatter
     if (parts.WithOptions.Count > 0)
     {
       sb.Append(Environment.NewLine);
-      sb.Append($"{outerIndent}{_cs.ApplyKeywordCase("WITH")}");
+      sb.Append($"{outerIndent}{_style.ApplyKeywordCase("WITH")}");
       sb.Append(Environment.NewLine);
       sb.Append($"{outerIndent}(");
       for (var i = 0; i < parts.WithOptions.Count; i++)
@@ -532,7 +532,7 @@ internal sealed class EventSessionFormatter
     if (evt.SetOptions.Count > 0)
     {
       sb.Append(Environment.NewLine);
-      sb.Append($"{deepIndent}{_cs.ApplyKeywordCase("SET")}");
+      sb.Append($"{deepIndent}{_style.ApplyKeywordCase("SET")}");
       for (var i = 0; i < evt.SetOptions.Count; i++)
       {
         sb.Append(Environment.NewLine);
@@ -544,7 +544,7 @@ internal sealed class EventSessionFormatter
     if (evt.Actions.Count > 0)
     {
       sb.Append(Environment.NewLine);
-      sb.Append($"{deepIndent}{_cs.ApplyKeywordCase("ACTION")}");
+      sb.Append($"{deepIndent}{_style.ApplyKeywordCase("ACTION")}");
       sb.Append(Environment.NewLine);
       sb.Append($"{deepIndent}(");
       for (var i = 0; i < evt.Actions.Count; i++)
@@ -560,7 +560,7 @@ internal sealed class EventSessionFormatter
     if (evt.WhereClause is not null)
     {
       sb.Append(Environment.NewLine);
-      sb.Append($"{deepIndent}{_cs.ApplyKeywordCase("WHERE")}");
+      sb.Append($"{deepIndent}{_style.ApplyKeywordCase("WHERE")}");
       FormatWhereComfortable(sb, evt.WhereClause, ctx);
     }
 
@@ -634,10 +634,10 @@ internal sealed class EventSessionFormatter
     {
       var key = option[..eqIndex].Trim();
       var value = option[(eqIndex + 1)..].Trim();
-      return $"{_cs.ApplyKeywordCase(key)} = {FormatWithValue(value)}";
+      return $"{_style.ApplyKeywordCase(key)} = {FormatWithValue(value)}";
     }
 
-    return _cs.ApplyKeywordCase(option);
+    return _style.ApplyKeywordCase(option);
   }
 
   private string FormatWithValue(string value)
@@ -650,10 +650,10 @@ internal sealed class EventSessionFormatter
       var numPart = trimmed[..spaceIdx];
       var identPart = trimmed[spaceIdx..].Trim();
       if (int.TryParse(numPart, out _))
-        return $"{numPart} {_cs.ApplyKeywordCase(identPart)}";
+        return $"{numPart} {_style.ApplyKeywordCase(identPart)}";
     }
 
-    return _cs.ApplyKeywordCase(trimmed);
+    return _style.ApplyKeywordCase(trimmed);
   }
 
   // ── Helpers ──
@@ -1070,7 +1070,7 @@ internal sealed class EventSessionFormatter
               text.Equals("AND", StringComparison.OrdinalIgnoreCase) ||
               text.Equals("OR", StringComparison.OrdinalIgnoreCase))
           {
-            text = _cs.ApplyKeywordCase(text);
+            text = _style.ApplyKeywordCase(text);
           }
           AppendWherePiece(current, text, hadSpace: hadSpaceBefore, isOpenParen: false);
           hadSpaceBefore = false;

@@ -11,18 +11,18 @@ namespace DaldaTia.Utilities.TSqlFormatter.Formatters
 {
 	internal sealed class FallbackFormatter
     {
-		private StyleBase st;
+		private StyleBase _style;
 
         public FallbackFormatter(StyleBase style)
         {
-            st = style;
+            _style = style;
         }
 
         public string Format(TSqlFragment node, FormatContext ctx)
         {
 
-            // 1. Let ScriptDom normalize whitespace/structure
-            ((SqlScriptGenerator)new Sql180ScriptGenerator(st.FallbackOptions)).GenerateScript(node, out var scriptDomOutput);
+            // Let ScriptDom normalize whitespace/structure
+            new Sql180ScriptGenerator(_style.FallbackOptions).GenerateScript(node, out var scriptDomOutput);
 
 			// Re-indent to target position
             string result;
@@ -38,9 +38,9 @@ namespace DaldaTia.Utilities.TSqlFormatter.Formatters
 			{
 				result = NormalizeCreateIndex(result, ctx.Indent);
 			}
-			if (st.KeywordCasing != KeywordCasing.Uppercase || st.AlignClauseBodies)
+			if (_style.KeywordCasing != KeywordCasing.Uppercase || _style.AlignClauseBodies)
 			{
-				result = FormatterHelper.ApplyBuiltInFunctionCasing(result, st);
+				result = FormatterHelper.ApplyBuiltInFunctionCasing(result, _style);
 			}
 			result = FormatterHelper.BindConversionFunctionParens(result);
 
