@@ -198,10 +198,17 @@ public class FormatterTests
     [Fact]
     public void Microsoft_KeepsACommentAndTheTrailingGo()
     {
-        AssertFormats("Microsoft SQL Server Parser", "-- first\nselect 1 as x\nGO", """
+        AssertFormats("Microsoft SQL Server Parser", "-- first\nselect 1 as x\nGO -- last", """
             -- first
             SELECT 1 AS x;
             GO
+            -- last
+            """);
+        // The second ';' is not in the output, so the comment goes after the code before it.
+        AssertFormats("Classic", "select a from t;; -- last", """
+            SELECT a
+            FROM   t;
+            -- last
             """);
     }
 

@@ -96,10 +96,11 @@ internal static class CommentReinserter
 
 		foreach (var comment in comments)
 		{
-			// Comments trailing the script after a final comma are not placed
+			// Comments trailing the script after a final comma are not placed, nor those
+			// after a trailing GO, which the script's formatter re-emits after its GO
 			if (comment.NextCodeIndex < 0
 				&& comment.PrevCodeIndex >= 0 
-				&& origCode[comment.PrevCodeIndex].TokenType == TSqlTokenType.Comma)
+				&& origCode[comment.PrevCodeIndex].TokenType is TSqlTokenType.Comma or TSqlTokenType.Go)
 			{
 				continue;
 			}
@@ -428,7 +429,7 @@ internal static class CommentReinserter
 	/// </summary>
 	private static int NearestMappedLine(CommentInfo comment, int[] origToFinal, List<TSqlParserToken> finalCode, int[] lineStarts)
 	{
-		for (var i = Math.Max(comment.NextCodeIndex, 0); i < origToFinal.Length; i++)
+		for (var i = comment.NextCodeIndex; i >= 0 && i < origToFinal.Length; i++)
 		{
 			if (origToFinal[i] >= 0)
 				return GetLineForOffset(lineStarts, finalCode[origToFinal[i]].Offset);
