@@ -528,7 +528,7 @@ namespace DaldaTia.Utilities.TSqlFormatter.Formatters
             sb.AppendLine($"{FormatterHelper.Indent(indent)}(");
 
             int bodyIndent = indent + _style.IndentSize;
-            int nameWidth = _style.AlignClauseBodies ? colDefs.Max(c => c.ColumnIdentifier.Value.Length) : 0;
+            int nameWidth = _style.AlignClauseBodies ? colDefs.Max(c => FormatterHelper.FormatIdentifier(c.ColumnIdentifier).Length) : 0;
 
             var defLines = new List<string>(colDefs.Count + 2);
             foreach (var col in colDefs)
