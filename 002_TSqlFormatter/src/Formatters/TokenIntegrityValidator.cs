@@ -56,7 +56,7 @@ internal static class TokenIntegrityValidator
         if (inputTokens.Count == 0 || outputTokens.Count == 0)
             return new List<string>();
 
-        var outputFreq = new Dictionary<string, int>(StringComparer.OrdinalIgnoreCase);
+        var outputFreq = new Dictionary<string, int>(StringComparer.Ordinal);
         foreach (var token in outputTokens)
         {
             outputFreq.TryGetValue(token, out int current);
@@ -118,7 +118,7 @@ internal static class TokenIntegrityValidator
         if (inputTokens.Count == 0 || outputTokens.Count == 0)
             return new List<string>();
 
-        var inputFreq = new Dictionary<string, int>(StringComparer.OrdinalIgnoreCase);
+        var inputFreq = new Dictionary<string, int>(StringComparer.Ordinal);
         foreach (var token in inputTokens)
         {
             inputFreq.TryGetValue(token, out int current);
@@ -128,7 +128,7 @@ internal static class TokenIntegrityValidator
         // Build unquoted presence set: when a string literal's content appears
         // unquoted in output, soften the addition because the same content
         // was already present in source.
-        var inputUnquotedSet = new Dictionary<string, int>(StringComparer.OrdinalIgnoreCase);
+        var inputUnquotedSet = new Dictionary<string, int>(StringComparer.Ordinal);
         foreach (var token in inputTokens)
         {
             var unquoted = StripStringLiteralQuotes(token);
