@@ -1,4 +1,5 @@
 using System.Text;
+using System.Text.RegularExpressions;
 using DaldaTia.Infrastructure.Extensions;
 using DaldaTia.Utilities.TSqlFormatter.Styles;
 using Microsoft.SqlServer.TransactSql.ScriptDom;
@@ -249,7 +250,7 @@ public sealed class SqlNodeFormatter
         // cursor options not represented as typed properties. Extract them
         // verbatim from the node source text so they survive the round trip.
         var nodeText = FormatterHelper.ExtractNodeText(dcs, _style);
-        var forIdx = nodeText.IndexOf(" FOR ", StringComparison.OrdinalIgnoreCase);
+        var forIdx = Regex.Match(nodeText, @"\sFOR\s", RegexOptions.IgnoreCase) is { Success: true } forMatch ? forMatch.Index : -1;
 
         // When the inner statement is a WITH (CTE) SELECT, `FOR WITH cte AS (` must stay on
         // one line — the CTE definition list binds to the FOR. Emit the header ending in
@@ -331,13 +332,14 @@ public sealed class SqlNodeFormatter
 
         sb.Append(pad);
         // SET — keywords never follow a sibling's lowered case (sibling isolation).
-        sb.Append(_style.ApplyKeywordCase("SET") + " " + svs.Variable.Name + " = (");
+        var op = FormatterHelper.AssignmentOperatorText(svs, svs.AssignmentKind);
+        sb.Append(_style.ApplyKeywordCase("SET") + " " + svs.Variable.Name + " " + op + " (");
 
         var subquery = (ScalarSubquery)svs.Expression;
         var query = subquery.QueryExpression;
 
         // Keep the closing paren on the last SELECT row.
-        var innerIndent = ctx.Indent + 4 + svs.Variable.Name.Length + 4; // "SET @var = "
+        var innerIndent = ctx.Indent + 4 + svs.Variable.Name.Length + op.Length + 3; // "SET @var = ("
         var queryCtx = ctx with { Indent = innerIndent, AddSemicolon = false };
         sb.Append(FormatNode(query, queryCtx).TrimStart());
         sb.Append(")");
