@@ -121,10 +121,11 @@ namespace DaldaTia.Utilities.TSqlFormatter.Formatters.Classic
 
             foreach (var w in caseExpr.WhenClauses)
             {
-                sb.Append(FormatterHelper.Indent(contentIndent) + Style.ApplyKeywordCase("WHEN") + " ");
-                sb.Append(FormatExpr(w.WhenExpression, ctx.AtIndent(contentIndent + 5).WithInline(true)));
-                sb.Append(" " + Style.ApplyKeywordCase("THEN") + " ");
-                sb.AppendLine(FormatExpr(w.ThenExpression, ctx.AtIndent(contentIndent + 5).WithInline(true)));
+                var whenPrefix = FormatterHelper.Indent(contentIndent) + Style.ApplyKeywordCase("WHEN") + " ";
+                var whenText   = FormatExpr(w.WhenExpression, ctx.AtIndent(contentIndent + 5).WithInline(true));
+                var thenKw     = " " + Style.ApplyKeywordCase("THEN") + " ";
+                sb.Append(whenPrefix + whenText + thenKw);
+                sb.AppendLine(FormatExpr(w.ThenExpression, ctx.AtIndent(whenPrefix.Length + whenText.Length + thenKw.Length).WithInline(true)));
             }
 
             if (caseExpr.ElseExpression != null)

@@ -71,8 +71,9 @@ internal sealed class CaseFormatter : Formatters.CaseFormatter
 
         foreach (var whenClause in caseExpr.WhenClauses)
         {
-            sb.Append(FormatterHelper.Indent(innerIndent) + Style.ApplyKeywordCase("WHEN") + " ");
-            sb.Append(FormatExpr(whenClause.WhenExpression, ctx.AtIndent(innerIndent + 5).WithInline(true)));
+            var whenPrefix = FormatterHelper.Indent(innerIndent) + Style.ApplyKeywordCase("WHEN") + " ";
+            var whenText = FormatExpr(whenClause.WhenExpression, ctx.AtIndent(innerIndent + 5).WithInline(true));
+            sb.Append(whenPrefix + whenText);
 
             if (IsNestedCase(whenClause.ThenExpression))
             {
@@ -82,8 +83,9 @@ internal sealed class CaseFormatter : Formatters.CaseFormatter
             }
             else
             {
-                sb.Append(" " + Style.ApplyKeywordCase("THEN") + " ");
-                sb.AppendLine(FormatExpr(whenClause.ThenExpression, ctx.AtIndent(innerIndent + 5).WithInline(true)));
+                var thenKw = " " + Style.ApplyKeywordCase("THEN") + " ";
+                sb.Append(thenKw);
+                sb.AppendLine(FormatExpr(whenClause.ThenExpression, ctx.AtIndent(whenPrefix.Length + whenText.Length + thenKw.Length).WithInline(true)));
             }
         }
 
