@@ -105,7 +105,7 @@ internal class InsertFormatter
 		}
 		else if (spec.InsertSource != null)
 		{
-			sbInsert.Append(_fallback.Format(spec.InsertSource, ctx));
+			sbInsert.Append(_fallback.Format(spec.InsertSource, ctx.NoSemicolon()));
 		}
 
 		if (ctx.AddSemicolon)
