@@ -117,6 +117,13 @@ public class ComfortableStyleTests
                     1
                 );
             """);
+        AssertFormats("Comfortable", "insert into @t (a) exec dbo.p;", """
+            INSERT INTO @t
+                (
+                    a
+                )
+            EXECUTE dbo.p;
+            """);
     }
 
     [Fact]

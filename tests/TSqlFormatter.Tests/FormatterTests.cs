@@ -73,6 +73,7 @@ public class FormatterTests
             "create procedure dbo.usp_demo @id int as begin " +
             "if @id > 0 begin select name from dbo.t1 where id = @id; end else print 'none'; " +
             "while @id < 10 set @id = @id + 1; " +
+            "set @id += (select max(id) from dbo.t1 where id < 5); " +
             "begin try delete from dbo.t1 where id = @id; end try begin catch select error_message(); end catch end";
 
         AssertFormats("Classic", sql, """
@@ -90,6 +91,9 @@ public class FormatterTests
                     PRINT 'none';
                 WHILE @id < 10
                     SET @id = @id + 1;
+                SET @id += (SELECT MAX(id)
+                            FROM   dbo.t1
+                            WHERE  id < 5);
                 BEGIN TRY
                     DELETE dbo.t1
                     WHERE  id = @id;
@@ -98,6 +102,59 @@ public class FormatterTests
                     SELECT ERROR_MESSAGE();
                 END CATCH;
             END;
+            """);
+        AssertFormats("Classic", "create function dbo.f() returns @r table ([order id] int, nm varchar(10)) as begin return; end", """
+            CREATE FUNCTION dbo.f
+            (
+            )
+            RETURNS @r TABLE
+            (
+                [order id] INT,
+                nm         VARCHAR (10)
+            )
+            AS
+            BEGIN
+                RETURN;
+            END;
+            """);
+        // The style's own Format, given a FOR on the next line, keeps the cursor options.
+        Assert.Equal("""
+            DECLARE c CURSOR LOCAL FOR
+                SELECT a
+                FROM   dbo.t;
+            """, Style("Classic").Format("DECLARE c CURSOR LOCAL\nFOR SELECT a FROM dbo.t;"), ignoreLineEndingDifferences: true);
+    }
+
+    [Fact]
+    public void SimpleCase_LinesAMultiLineThenUpAfterThen()
+    {
+        const string sql = "select a from dbo.t where b = case c when 1 then (select max(x) from dbo.u where y = 1) else 0 end;";
+
+        AssertFormats("Classic", sql, """
+            SELECT a
+            FROM   dbo.t
+            WHERE  b = CASE c
+                           WHEN 1 THEN (SELECT MAX(x)
+                                        FROM   dbo.u
+                                        WHERE  y = 1)
+                           ELSE 0
+                       END;
+            """);
+        AssertFormats("Comfortable", sql, """
+            SELECT
+                a
+            FROM
+                dbo.t
+            WHERE
+                b = CASE c
+                        WHEN 1 THEN (SELECT
+                                         MAX(x)
+                                     FROM
+                                         dbo.u
+                                     WHERE
+                                         y = 1)
+                        ELSE 0
+                    END;
             """);
     }
 
