@@ -124,8 +124,9 @@ namespace DaldaTia.Utilities.TSqlFormatter.Formatters.Classic
                 var whenPrefix = FormatterHelper.Indent(contentIndent) + Style.ApplyKeywordCase("WHEN") + " ";
                 var whenText   = FormatExpr(w.WhenExpression, ctx.AtIndent(contentIndent + 5).WithInline(true));
                 var thenKw     = " " + Style.ApplyKeywordCase("THEN") + " ";
+                var thenCol    = whenPrefix.Length + whenText.Length + thenKw.Length;
                 sb.Append(whenPrefix + whenText + thenKw);
-                sb.AppendLine(FormatExpr(w.ThenExpression, ctx.AtIndent(whenPrefix.Length + whenText.Length + thenKw.Length).WithInline(true)));
+                sb.AppendLine(FormatThenOrElseExpression(w.ThenExpression, thenCol, ctx));
             }
 
             if (caseExpr.ElseExpression != null)
